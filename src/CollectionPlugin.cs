@@ -1,15 +1,19 @@
 using MelveVo.Plugin.Misc.SimpleCollection.Domain;
+using MelveVo.Plugin.Misc.SimpleCollection.Extensions;
 using MelveVo.Plugin.Misc.SimpleCollection.Logger;
 using MelveVo.Plugin.Misc.SimpleCollection.Security;
+using MelveVo.Plugin.Misc.SimpleCollection.Services;
 using Microsoft.AspNetCore.Routing;
 using Nop.Core;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Media;
+using Nop.Core.Domain.Messages;
 using Nop.Core.Infrastructure;
 using Nop.Services.Cms;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
+using Nop.Services.Messages;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Web.Framework.Infrastructure;
@@ -43,7 +47,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
         /// </summary>
         public override string GetConfigurationPageUrl()
         {
-            return _webHelper.GetStoreLocation() + "Admin/SimpleCollectionAdmin/Configure";
+            return _webHelper.GetStoreLocation() + "Admin/CollectionSettings/Configure";
         }
 
         #region Widget
@@ -159,7 +163,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
                 Title = await localizationService.GetResourceAsync("Plugins.MelveVo.Plugin.Misc.SimpleCollection.Collections.Manage"),
                 ControllerName = "",
                 ActionName = "",
-                Url = "Admin/SimpleCollectionAdmin/CollectionsList",
+                Url = "Admin/CollectionAdmin/List",
                 Visible = true,
                 RouteValues = new RouteValueDictionary() { { "area", null } },
                 SystemName = "MelveVo.Plugin.Misc.SimpleCollection.Manage",
@@ -172,7 +176,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
                 Title = await localizationService.GetResourceAsync("Plugins.MelveVo.Plugin.Misc.SimpleCollection.Collections.Import/Export"),
                 ControllerName = "",
                 ActionName = "",
-                Url = "Admin/SimpleCollectionAdmin/CollectionImport",
+                Url = "Admin/CollectionAdmin/List",
                 Visible = true,
                 RouteValues = new RouteValueDictionary() { { "area", null } },
                 SystemName = "MelveVo.Plugin.Misc.SimpleCollection.ImportCollection",
@@ -185,7 +189,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
                 Title = await localizationService.GetResourceAsync("Plugins.MelveVo.Plugin.Misc.SimpleCollection.Config"),
                 ControllerName = "",
                 ActionName = "",
-                Url = "Admin/SimpleCollectionAdmin/Configure",
+                Url = "Admin/CollectionSettings/Configure",
                 Visible = true,
                 RouteValues = new RouteValueDictionary() { { "area", null } },
                 SystemName = "MelveVo.Plugin.Misc.SimpleCollection.Config",
@@ -203,7 +207,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
                     ControllerName = "",
                     ActionName = "",
                     Visible = true,
-                    Url = "Admin/SimpleCollectionAdmin/CollectionsList",
+                    Url = "Admin/CollectionAdmin/List",
                     RouteValues = new RouteValueDictionary() { { "area", null } },
                     SystemName = "MelveVo.Plugin.Misc.SimpleCollection.Manage",
                     IconClass = "fa-dot-circle-o"
@@ -279,6 +283,16 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
                     await collectionTemplateRepository.InsertAsync(collectionTemplate, true);
                 }
             }
+
+            //message template
+            await EngineContext.Current.Resolve<IMessageTemplateService>().InsertMessageTemplateAsync(new MessageTemplate
+            {
+                Name = SimpleCollectionDefaults.CollectionEmailAFriendMessage,
+                Subject = "%Store.Name%. Referred collection",
+                Body = "<p><a href=\"%Store.URL%\">%Store.Name%</a><br /><br />%Simple.CustomerEmail% was shopping on %Store.Name% and wanted to share the following collection with you.<br /><br /><b><a target=\"_blank\" href=\"%Simple.Collection.URL%\">%Simple.Collection.Name%</a></b><br />%Simple.Collection.ShortDescription%<br /><br />%Simple.GoodsEmailAFriendMessage%<br /><br />%Store.Name%</p>",
+                IsActive = true,
+                EmailAccountId = EngineContext.Current.Resolve<EmailAccountSettings>().DefaultEmailAccountId
+            });
 
             await base.InstallAsync();
         }

@@ -17,10 +17,10 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
                 return Task.CompletedTask;
             }
 
-            if (urlRecord.EntityName.ToLowerInvariant() == nameof(MelveVo.Plugin.Misc.SimpleCollection.Domain.Collection))
+            if (urlRecord.EntityName.Equals(nameof(MelveVo.Plugin.Misc.SimpleCollection.Domain.CollectionItem), StringComparison.InvariantCultureIgnoreCase))
             {
                 eventMessage.RouteValues[NopRoutingDefaults.RouteValue.Controller] = "Collection";
-                eventMessage.RouteValues[NopRoutingDefaults.RouteValue.Action] = "CollectionPage";
+                eventMessage.RouteValues[NopRoutingDefaults.RouteValue.Action] = "CollectionDetails";
                 eventMessage.RouteValues["collectionid"] = urlRecord.EntityId;
                 eventMessage.RouteValues[NopRoutingDefaults.RouteValue.SeName] = urlRecord.Slug;
 

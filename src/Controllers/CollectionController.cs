@@ -184,7 +184,7 @@ public class CollectionController : BasePublicController
             return RedirectToAction("Index", "Home");
         }
 		if (_debug) await LogAsync($"urlRecord.EntityName={urlRecord.EntityName} | urlRecord.EntityId={urlRecord.EntityId}");
-        if (urlRecord.EntityName.Equals("Collection"))
+        if (urlRecord.EntityName.Equals("CollectionItem"))
         {
             var _workContextOG = EngineContext.Current.Resolve<IWorkContext>();
             var currentLanguage = await _workContextOG.GetWorkingLanguageAsync();
@@ -207,7 +207,7 @@ public class CollectionController : BasePublicController
                     if (!activeSlug.Equals(SeName, StringComparison.InvariantCultureIgnoreCase))
                     {
                         //redirect to active slug if found
-                        return RedirectToRoute("CS_Collection", new
+                        return RedirectToRoute("CollectionPost", new
                         {
                             SeName = activeSlug
                         });
@@ -245,7 +245,7 @@ public class CollectionController : BasePublicController
         //display "edit" (manage) link
         if (await _permissionService.AuthorizeAsync(StandardPermissionProvider.AccessAdminPanel) &&
             await _permissionService.AuthorizeAsync(CollectionPermissionProvider.AccessManageCollection))
-            DisplayEditLink(Url.Action("Edit", "CollectionZENDATRAItem", new { id = collection.Id, area = AreaNames.Admin }));
+            DisplayEditLink(Url.Action("Edit", "CollectionAdmin", new { id = collection.Id, area = AreaNames.Admin }));
 
         //save as recently viewed
         await _genericAttributeService.SaveAttributeAsync(await _workContext.GetCurrentCustomerAsync(), NopCustomerDefaults.LastContinueShoppingPageAttribute,
@@ -294,7 +294,7 @@ public class CollectionController : BasePublicController
     {
         var collection = await _collectionService.GetCollectionItemByIdAsync(collectionId);
         if (collection == null || collection.Deleted || !collection.Published || !_catalogSettings.EmailAFriendEnabled)
-            return RedirectToRoute("CS_Homepage");
+            return RedirectToRoute("Homepage");
         var model = new CollectionEmailAFriendModel
         {
             CollectionId = collection.Id,
@@ -320,7 +320,7 @@ public class CollectionController : BasePublicController
     {
         var collection = await _collectionService.GetCollectionItemByIdAsync(model.CollectionId);
         if (collection == null || collection.Deleted || !collection.Published || !_catalogSettings.EmailAFriendEnabled)
-            return RedirectToRoute("CS_Homepage");
+            return RedirectToRoute("Homepage");
 
         //validate CAPTCHA
         if (_captchaSettings.Enabled && _captchaSettings.ShowOnEmailProductToFriendPage && !captchaValid)

@@ -48,7 +48,7 @@ public class CollectionModelFactory : ICollectionModelFactory
     private bool showDebug;
 
     // [NOP417] Injecting our custom logger service.
-    private readonly FNSLogger _logger;
+    private readonly ZENDATRALogger _logger;
 
     #endregion
 
@@ -71,7 +71,7 @@ public class CollectionModelFactory : ICollectionModelFactory
         SeoSettings seoSettings,
         MediaSettings mediaSettings,
         // [NOP417] Injecting our custom logger service.
-        FNSLogger fnsLogger)
+        ZENDATRALogger fnsLogger)
     {
         _productModelFactory = productModelFactory;
         _catalogModelFactory = catalogModelFactory;

@@ -138,6 +138,58 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
 
 
         /// <summary>
+        /// Search collections
+        /// </summary>
+        /// <param name="collectionName">Collection name</param>
+        /// <param name="productId">Product identifier</param>
+        /// <param name="manufacturerId">Manufacturer identifier</param>
+        /// <param name="storeId">Store identifier</param>
+        /// <param name="vendorId">Vendor identifier</param>
+        /// <param name="pageIndex">Page index</param>
+        /// <param name="pageSize">Page size</param>
+        /// <param name="orderBy">Order by</param>
+        /// <param name="showOnHomePage">Only collections shown on home page</param>
+        /// <param name="showHidden">A value indicating whether to show hidden records</param>
+        /// <param name="overridePublished">Published value to filter by; null to use showHidden</param>
+        /// <returns>Collection items</returns>
+        public virtual async Task<IPagedList<CollectionItem>> SearchCollectionsAsync(string collectionName = "", int productId = 0,
+            int manufacturerId = 0, int storeId = 0, int vendorId = 0, int pageIndex = 0, int pageSize = int.MaxValue,
+            ProductSortingEnum orderBy = ProductSortingEnum.Position, bool showOnHomePage = false, bool showHidden = false,
+            bool? overridePublished = null)
+        {
+            var query = _collectionItemMaprepository.Table.Where(c => !c.Deleted);
+
+            if (!string.IsNullOrWhiteSpace(collectionName))
+                query = query.Where(c => c.Name.Contains(collectionName));
+
+            if (productId > 0)
+                query = query.Where(c => _collectionProductmaprepository.Table.Any(cp => cp.CollectionItemId == c.Id && cp.ProductId == productId));
+
+            if (manufacturerId > 0)
+                query = query.Where(c => c.ManufacturerId == manufacturerId);
+
+            if (vendorId > 0)
+                query = query.Where(c => c.VendorId == vendorId);
+
+            if (overridePublished.HasValue)
+                query = query.Where(c => c.Published == overridePublished.Value);
+            else if (!showHidden)
+                query = query.Where(c => c.Published);
+
+            if (showOnHomePage)
+                query = query.Where(c => c.ShowOnHomePage);
+
+            if (!showHidden || storeId > 0)
+                query = await _storeMappingService.ApplyStoreMapping(query, storeId);
+
+            if (!showHidden)
+                query = await _aclService.ApplyAcl(query, await _workContext.GetCurrentCustomerAsync());
+
+            return await MelveVo.Plugin.Misc.SimpleCollection.Extensions.ProductExtensions.OrderBy(query, orderBy).ToPagedListAsync(pageIndex, pageSize);
+        }
+
+
+        /// <summary>
         /// Update collection item
         /// </summary>
         /// <param name="collectionItem">Collection item</param>
@@ -340,7 +392,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
 
             //clear cache
             await _staticCacheManager.RemoveByPrefixAsync(NopEntityCacheDefaults<CollectionProduct>.Prefix);
-            await _staticCacheManager.RemoveByPrefixAsync(CollectionItemServices.COLLECTIONITEM_PRODUCTS_PATTERN_KEY);
+            await _staticCacheManager.RemoveByPrefixAsync(SimpleCollectionDefaults.ProductCollectionsPrefixCacheKey);
         }
 
 

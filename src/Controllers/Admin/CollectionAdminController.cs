@@ -381,7 +381,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
 
             model = await _collectionAdminModelFactory.PrepareCollectionItemModelAsync(model, null, false);
 
-            return View(GetViewName("CreateDuplicate"), model);
+            return View(GetViewName("Create"), model);
         }
 
         public async Task<IActionResult> Edit(int id)

@@ -37,7 +37,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
         private readonly IStaticCacheManager _staticCacheManager;
         private readonly TestDataPlugin _testDataPlugin;
         private readonly bool CONFUSION_LOG = false;
-        private readonly FNSLogger _fnsLogger;
+        private readonly ZENDATRALogger _fnsLogger;
 
         public CollectionSettingsController(ISettingService settingService,
             IPermissionService permissionService,
@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
             INotificationService notificationService,
             IStaticCacheManager staticCacheManager,
             TestDataPlugin testDataPlugin,
-            FNSLogger fnsLogger)
+            ZENDATRALogger fnsLogger)
         {
             _settingService = settingService;
             _permissionService = permissionService;
@@ -107,7 +107,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
 
         private string GetTemplateViewPath(string viewName)
         {
-            return $"~/Plugins/Misc.Collection/Views/Admin/{viewName}.cshtml";
+            return $"{Configurations.ViewPath}{viewName}.cshtml";
         }
 
         private async Task AddDiagnosticInformation()
@@ -206,7 +206,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
                 return AccessDeniedView();
 
             _fnsLogger.ClearLogFile();
-            return RedirectToAction("Logs", "Log", new { area = AreaNames.Admin });
+            return RedirectToAction("List", "Log", new { area = AreaNames.Admin });
         }
 
         public async Task<IActionResult> GetLogFile()
@@ -245,7 +245,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
             {
                 SuccessNotification("Trial period extended.");
             }
-            return RedirectToAction("List", "Common", new { area = AreaNames.Admin });
+            return RedirectToAction("Configure");
         }
 
         #endregion

@@ -71,7 +71,7 @@ public class CollectionTemplateController : BaseAdminController
 
     protected string GetViewName(string viewname)
     {
-        return $"~/Plugins/{PluginRegistration.SystemName}/Views/Admin/{viewname}.cshtml";
+        return $"{Configurations.ViewPath}{viewname}.cshtml";
     }
 
  

@@ -3,7 +3,7 @@ using Nop.Web.Framework.Models;
 
 namespace MelveVo.Plugin.Misc.SimpleCollection.Models.Admin
 {
-    public class TabContentModel : BaseNopModel
+    public record TabContentModel : BaseNopModel
     {
         public bool IsRegisted { get; set; }
 

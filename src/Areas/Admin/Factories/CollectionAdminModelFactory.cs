@@ -162,7 +162,7 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 			pageIndex: searchModel.Page - 1,
 			pageSize: searchModel.PageSize,
 			showHidden: true,
-			published: searchPublishedValue);
+			overridePublished: searchPublishedValue);
 
 		return await new CollectionListModel().PrepareToGridAsync(searchModel, collectinItems, () =>
 		{
@@ -333,7 +333,7 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 		int onlyCategoryId = 0,
 			onlyManufacturerId = 0;
 
-		if (searchModel.EntityGroup.Equals("CATEGORY", StringComparison.InvariantCultureIgnoreCase))
+		if (searchModel.EntityGroup.Equals("PRODUCT", StringComparison.InvariantCultureIgnoreCase))
 			onlyCategoryId = searchModel.EntityId;
 		if (searchModel.EntityGroup.Equals("MANUFACTURER", StringComparison.InvariantCultureIgnoreCase))
             onlyManufacturerId = searchModel.EntityId;
