@@ -40,26 +40,20 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Infrastructure.Cache
         /// </summary>
         /// <remarks>
         /// {0}  : product ID   
-        /// {1}  : CollectionTypeId
-        /// {2}  : is published   
-        /// {3}  : customer roles   
-        /// {4}  : current store ID   
-        /// {5}  : show hidden   
+        /// {1}  : current store ID   
+        /// {2}  : customer roles   
         /// </remarks>
-        public static CacheKey CollectionsByProductKey => new CacheKey("MelveVo.SimpleCollection.byproduct-{0}-{1}-{2}-{3}-{4}-{5}", "MelveVo.SimpleCollection.byproduct");
+        public static CacheKey CollectionsByProductKey => new CacheKey("MelveVo.SimpleCollection.byproduct-{0}-{1}-{2}", "MelveVo.SimpleCollection.byproduct");
 
         /// <summary>
         /// Key for Collections by manufacturer identifier
         /// </summary>
         /// <remarks>
         /// {0}  : manufacturer ID
-        ///  {1}  : CollectionTypeId
-        ///  {2}   : is published
-        ///  {3}  : customer roles
-        ///  {4}   : current store ID
-        ///  {5}   : show hidden
+        ///  {1}   : current store ID
+        ///  {2}  : customer roles
         /// </remarks>
-        public static CacheKey CollectionsByManufacturerKey => new CacheKey("MelveVo.SimpleCollection.bymanufacturer-{0}-{1}-{2}-{3}-{4}-{5}", "MelveVo.SimpleCollection.bymanufacturer");
+        public static CacheKey CollectionsByManufacturerKey => new CacheKey("MelveVo.SimpleCollection.bymanufacturer-{0}-{1}-{2}", "MelveVo.SimpleCollection.bymanufacturer");
 
         /// <summary>
         /// Key for Collections displayed on home page

@@ -184,8 +184,23 @@ namespace Nop.Core.Infrastructure
 
         public static void Create(IServiceProvider root) => Current = new EngineContext(root);
 
+        private static readonly AsyncLocal<IServiceProvider> _scope = new();
+
+        /// <summary>Makes Resolve use the services of a scope made outside a request (start-up tasks) until the result is disposed</summary>
+        public static IDisposable UseScope(IServiceProvider scopeProvider)
+        {
+            var previous = _scope.Value;
+            _scope.Value = scopeProvider;
+            return new ScopeRestorer(() => _scope.Value = previous);
+        }
+
+        private sealed class ScopeRestorer(Action restore) : IDisposable
+        {
+            public void Dispose() => restore();
+        }
+
         private IServiceProvider Provider =>
-            _root.GetService<IHttpContextAccessor>()?.HttpContext?.RequestServices ?? _root;
+            _scope.Value ?? _root.GetService<IHttpContextAccessor>()?.HttpContext?.RequestServices ?? _root;
 
         public T Resolve<T>() where T : class => (T)Resolve(typeof(T));
 

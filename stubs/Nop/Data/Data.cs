@@ -41,10 +41,11 @@ namespace Nop.Data
         private static readonly MappingSchema _mappingSchema = new();
         private static readonly HashSet<Type> _mapped = new();
 
+        /// <summary>The default database; a host may give its data context and migrations its own (several hosts in one process: tests)</summary>
         public static string ConnectionString { get; set; }
 
-        public static DataOptions GetOptions() => new DataOptions()
-            .UseSQLite(ConnectionString, SQLiteProvider.Microsoft)
+        public static DataOptions GetOptions(string connectionString = null) => new DataOptions()
+            .UseSQLite(connectionString ?? ConnectionString, SQLiteProvider.Microsoft)
             .UseMappingSchema(_mappingSchema);
 
         public static void Map<TEntity>() where TEntity : BaseEntity
@@ -65,7 +66,16 @@ namespace Nop.Data
     /// <summary>One data context for a request scope, so that queries of several repositories can be joined</summary>
     public class NopDataContext : IDisposable
     {
-        public DataContext Context { get; } = new(NopDataSettings.GetOptions());
+        public NopDataContext() : this(null)
+        {
+        }
+
+        public NopDataContext(string connectionString)
+        {
+            Context = new DataContext(NopDataSettings.GetOptions(connectionString));
+        }
+
+        public DataContext Context { get; }
 
         public void Dispose() => Context.Dispose();
     }
@@ -316,11 +326,11 @@ namespace Nop.Data.Migrations
     /// <summary>Runs the migrations of an assembly up (install) or down (uninstall) on the SQLite database</summary>
     public static class MigrationManager
     {
-        private static void Run(Assembly assembly, Action<IMigrationRunner, IMigration> action, bool down)
+        private static void Run(Assembly assembly, Action<IMigrationRunner, IMigration> action, bool down, string connectionString)
         {
             using var services = new ServiceCollection()
                 .AddFluentMigratorCore()
-                .ConfigureRunner(runner => runner.AddSQLite().WithGlobalConnectionString(NopDataSettings.ConnectionString).ScanIn(assembly).For.Migrations())
+                .ConfigureRunner(runner => runner.AddSQLite().WithGlobalConnectionString(connectionString ?? NopDataSettings.ConnectionString).ScanIn(assembly).For.Migrations())
                 .BuildServiceProvider(false);
             using var scope = services.CreateScope();
             var migrationRunner = scope.ServiceProvider.GetRequiredService<IMigrationRunner>();
@@ -335,8 +345,10 @@ namespace Nop.Data.Migrations
                 action(migrationRunner, (IMigration)Activator.CreateInstance(migration));
         }
 
-        public static void ApplyUpMigrations(Assembly assembly) => Run(assembly, (runner, migration) => runner.Up(migration), false);
+        public static void ApplyUpMigrations(Assembly assembly, string connectionString = null) =>
+            Run(assembly, (runner, migration) => runner.Up(migration), false, connectionString);
 
-        public static void ApplyDownMigrations(Assembly assembly) => Run(assembly, (runner, migration) => runner.Down(migration), true);
+        public static void ApplyDownMigrations(Assembly assembly, string connectionString = null) =>
+            Run(assembly, (runner, migration) => runner.Down(migration), true, connectionString);
     }
 }
