@@ -53,6 +53,6 @@ public static class HttpExtensions
 
     public static string Location(this HttpResponseMessage response) => response.Headers.Location?.OriginalString;
 
-    /// <summary>The notifications the next page shows</summary>
+    /// <summary>The text of a page, without tags</summary>
     public static string Decode(this string html) => WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]+>", " "));
 }
