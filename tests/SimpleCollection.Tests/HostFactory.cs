@@ -4,6 +4,9 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 
+// the stand-in host keeps one EngineContext for the process, so test classes run one after another
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SimpleCollection.Tests;
 
 /// <summary>The stand-in host with its own fresh SQLite file; a test class shares one</summary>
