@@ -18,9 +18,12 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Infrastructure.Cache
         /// </summary>
         /// <remarks>
         /// {0} : Collection Id
-        /// {1} : current store ID
+        /// {1} : picture size
+        /// {2} : language ID
+        /// {3} : is connection SSL secured
+        /// {4} : current store ID
         /// </remarks>
-        public static CacheKey CollectionPicturesModelKey => new CacheKey("MelveVo.SimpleCollection.pictures-{0}-{1}",
+        public static CacheKey CollectionPicturesModelKey => new CacheKey("MelveVo.SimpleCollection.pictures-{0}-{1}-{2}-{3}-{4}",
             SimpleCollectionPictures_Pattern_PrefixCacheKey,
             SimpleCollection_Pattern_PrefixCacheKey);
 
@@ -28,10 +31,14 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Infrastructure.Cache
         /// Key for collection default picture caching
         /// </summary>
         /// <remarks>
-        /// {0} : picture size
-        /// {1} : current collection type ("Small" and "Large")
+        /// {0} : Collection Id
+        /// {1} : picture size
+        /// {2} : default picture only
+        /// {3} : language ID
+        /// {4} : is connection SSL secured
+        /// {5} : current store ID
         /// </remarks>
-        public static CacheKey CollectionDefaultPictureModelKey => new CacheKey("MelveVo.SimpleCollection.picture-{0}-{1}-{2}",
+        public static CacheKey CollectionDefaultPictureModelKey => new CacheKey("MelveVo.SimpleCollection.picture-{0}-{1}-{2}-{3}-{4}-{5}",
             SimpleCollectionDefaultPicture_Pattern_PrefixCacheKey,
             SimpleCollection_Pattern_PrefixCacheKey);
 
