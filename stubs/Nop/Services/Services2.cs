@@ -51,8 +51,9 @@ namespace Nop.Services.Catalog
         public virtual async Task<IList<Product>> GetProductsBySkuAsync(string[] skuArray, int vendorId = 0)
         {
             ArgumentNullException.ThrowIfNull(skuArray);
-            var skus = skuArray.Select(sku => sku.Trim()).ToArray();
-            return await _productRepository.Table.Where(p => !p.Deleted && skus.Contains(p.Sku) && (vendorId == 0 || p.VendorId == vendorId)).ToListAsync();
+            //SKUs match without case, as on the host's usual database collations
+            var skus = skuArray.Select(sku => sku.Trim().ToLowerInvariant()).ToArray();
+            return await _productRepository.Table.Where(p => !p.Deleted && skus.Contains(p.Sku.ToLower()) && (vendorId == 0 || p.VendorId == vendorId)).ToListAsync();
         }
 
         public virtual async Task<IPagedList<Product>> SearchProductsAsync(int pageIndex = 0, int pageSize = int.MaxValue, string keywords = null, int manufacturerId = 0, int vendorId = 0, bool showHidden = false)
