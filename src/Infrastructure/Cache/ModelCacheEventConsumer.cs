@@ -18,9 +18,12 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Infrastructure.Cache
         /// </summary>
         /// <remarks>
         /// {0} : Collection Id
-        /// {1} : current store ID
+        /// {1} : picture size
+        /// {2} : language ID
+        /// {3} : is connection secured
+        /// {4} : current store ID
         /// </remarks>
-        public static CacheKey CollectionPicturesModelKey => new CacheKey("MelveVo.SimpleCollection.pictures-{0}-{1}",
+        public static CacheKey CollectionPicturesModelKey => new CacheKey("MelveVo.SimpleCollection.pictures-{0}-{1}-{2}-{3}-{4}",
             SimpleCollectionPictures_Pattern_PrefixCacheKey,
             SimpleCollection_Pattern_PrefixCacheKey);
 
