@@ -22,7 +22,7 @@ builder.Host.UseDefaultServiceProvider(options =>
 });
 var services = builder.Services;
 
-//plugins: every plugin.json under Plugins/, loaded whether installed or not (installed ones count for menus and widgets)
+//plugins: every plugin.json under Plugins/, loaded whether installed or not (installed ones count for menus, widgets and events)
 var pluginManager = PluginManager.Load(Path.Combine(builder.Environment.ContentRootPath, "Plugins"));
 services.AddSingleton(pluginManager);
 
@@ -44,6 +44,8 @@ foreach (var implementation in typeof(NopDataContext).Assembly.GetTypes().Where(
     && (t.Namespace?.StartsWith("Nop.Services.") == true || t.Namespace?.EndsWith(".Factories") == true)))
     foreach (var service in implementation.GetInterfaces().Where(i => !i.IsGenericType && i.Assembly == implementation.Assembly))
         services.AddScoped(service, implementation);
+//events reach the host's consumers and those of installed plugins only (registered after the library's EventPublisher, so it is the one used)
+services.AddScoped<IEventPublisher, InstalledPluginsEventPublisher>();
 
 //settings of the host library, the host and the plugins, loaded for the current store
 foreach (var settingsType in pluginManager.FindSettingsTypes())
@@ -73,11 +75,11 @@ services.AddFluentValidationAutoValidation();
 var app = builder.Build();
 EngineContext.Create(app.Services);
 
-//the database: setting DataFile (default App_Data/nop.db under the content root); plugins.json beside it lists the installed plugins
+//the database: setting DataFile (default App_Data/nop.db under the content root), its foreign keys in force; plugins.json beside it lists the installed plugins
 var dataFile = Path.GetFullPath(Path.Combine(app.Environment.ContentRootPath, app.Configuration["DataFile"] ?? Path.Combine("App_Data", "nop.db")));
 Directory.CreateDirectory(Path.GetDirectoryName(dataFile));
 var newDatabase = !File.Exists(dataFile);
-dataSettings.ConnectionString = NopDataSettings.ConnectionString = $"Data Source={dataFile}";
+dataSettings.ConnectionString = NopDataSettings.ConnectionString = $"Data Source={dataFile};Foreign Keys=True";
 pluginManager.UseInstalledPluginsFile(Path.Combine(Path.GetDirectoryName(dataFile), "plugins.json"), reset: newDatabase);
 if (newDatabase)
     await HostDatabase.CreateAsync(app.Services);

@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Text;
 using FluentMigrator;
+using FluentMigrator.Builders.Create.Table;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Cms;
@@ -19,6 +20,7 @@ using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Data.Extensions;
 using Nop.Data.Mapping;
+using Nop.Data.Mapping.Builders;
 using Nop.Data.Migrations;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
@@ -47,6 +49,14 @@ namespace Nop.Web.Infrastructure
             foreach (var entity in HostEntities)
                 Delete.Table(NameCompatibilityManager.GetTableName(entity));
         }
+    }
+
+    /// <summary>A role's permission goes with its permission record or its role (foreign keys, cascade on delete)</summary>
+    public class PermissionRecordCustomerRoleMappingBuilder : NopEntityBuilder<PermissionRecordCustomerRoleMapping>
+    {
+        public override void MapEntity(CreateTableExpressionBuilder table) =>
+            table.WithColumn(nameof(PermissionRecordCustomerRoleMapping.PermissionRecordId)).AsInt32().ForeignKey<PermissionRecord>()
+                .WithColumn(nameof(PermissionRecordCustomerRoleMapping.CustomerRoleId)).AsInt32().ForeignKey<CustomerRole>();
     }
 
     /// <summary>The database of this host (set at start from the DataFile setting)</summary>

@@ -1,4 +1,4 @@
-// Stand-in of the nopCommerce web host: finds plugins (plugin.json under Plugins/), loads their assemblies, keeps which are installed (plugins.json), installs, uninstalls and updates them.
+// Stand-in of the nopCommerce web host: finds plugins (plugin.json under Plugins/), loads their assemblies, keeps which are installed (plugins.json), installs, uninstalls and updates them, and publishes events to the consumers of installed plugins only.
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.Loader;
@@ -172,6 +172,13 @@ namespace Nop.Web.Infrastructure
 
         public IEnumerable<PluginInfo> InstalledPlugins => Plugins.Where(p => p.PluginType != null && IsInstalled(p.Descriptor.SystemName));
 
+        /// <summary>Whether a class may take part in the host: the host's own always, a plugin's only while that plugin is installed</summary>
+        public bool IsActive(Type type)
+        {
+            var plugin = Plugins.FirstOrDefault(p => p.Assembly == type.Assembly);
+            return plugin == null || IsInstalled(plugin.Descriptor.SystemName);
+        }
+
         public PluginInfo Find(string systemName) =>
             Plugins.FirstOrDefault(p => p.Descriptor.SystemName.Equals(systemName ?? string.Empty, StringComparison.InvariantCultureIgnoreCase));
 
@@ -262,5 +269,24 @@ namespace Nop.Web.Infrastructure
         public IEnumerable<Type> FindSettingsTypes() =>
             new[] { typeof(ISettings).Assembly, typeof(PluginManager).Assembly }.Concat(Plugins.Select(p => p.Assembly)).Distinct()
                 .SelectMany(a => a.GetTypes()).Where(t => t.IsClass && !t.IsAbstract && typeof(ISettings).IsAssignableFrom(t));
+    }
+
+    /// <summary>Publishes an event to the consumers of the host and of the installed plugins: a plugin not installed hears nothing</summary>
+    public class InstalledPluginsEventPublisher : EventPublisher
+    {
+        private readonly IServiceProvider _serviceProvider;
+        private readonly PluginManager _pluginManager;
+
+        public InstalledPluginsEventPublisher(IServiceProvider serviceProvider, PluginManager pluginManager) : base(serviceProvider)
+        {
+            _serviceProvider = serviceProvider;
+            _pluginManager = pluginManager;
+        }
+
+        public override async Task PublishAsync<TEvent>(TEvent @event)
+        {
+            foreach (var consumer in _serviceProvider.GetServices<IConsumer<TEvent>>().Where(consumer => _pluginManager.IsActive(consumer.GetType())))
+                await consumer.HandleEventAsync(@event);
+        }
     }
 }
