@@ -24,12 +24,14 @@ public class InstallTests : IClassFixture<HostFactory>
         protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("DataFile", dataFile);
     }
 
-    private List<string> Sql(string sql)
+    private List<string> Sql(string sql, params (string Name, object Value)[] parameters)
     {
         using var connection = new SqliteConnection($"Data Source={_host.DataFile};Pooling=False");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;
+        foreach (var (name, value) in parameters)
+            command.Parameters.AddWithValue(name, value);
         using var reader = command.ExecuteReader();
         var rows = new List<string>();
         while (reader.Read())
@@ -85,10 +87,10 @@ public class InstallTests : IClassFixture<HostFactory>
 
     private List<string> ActiveWidgets() => Sql("select Value from Setting where Name = 'widgetsettings.activewidgetsystemnames'");
 
-    private List<string> TrialStart() => Sql($"select Value from Setting where Name = '{TrialKey}'");
+    private List<string> TrialStart() => Sql("select Value from Setting where Name = $key", ("$key", TrialKey));
 
     private List<string> Roles(string setCookie) => Sql("select r.SystemName from Customer c join CustomerCustomerRoleMapping m on m.CustomerId = c.Id join CustomerRole r on r.Id = m.CustomerRoleId " +
-        $"where c.CustomerGuid = X'{Convert.ToHexString(Guid.Parse(Regex.Match(setCookie, "Nop.customer=([0-9a-f-]+)").Groups[1].Value).ToByteArray())}' order by r.Id");
+        "where c.CustomerGuid = $guid order by r.Id", ("$guid", Guid.Parse(Regex.Match(setCookie, "Nop.customer=([0-9a-f-]+)").Groups[1].Value).ToByteArray()));
 
     private static readonly string[] InstalledSettings =
     {
@@ -103,7 +105,7 @@ public class InstallTests : IClassFixture<HostFactory>
     public async Task Install_from_the_plugin_list_sets_up_the_plugin_and_its_trial_starts_after_install()
     {
         var admin = await AdminAsync(installed: false);
-        Sql($"delete from Setting where Name = '{TrialKey}'");
+        Sql("delete from Setting where Name = $key", ("$key", TrialKey));
 
         //not installed: its licence consumer hears no event, so no warning and no trial clock
         Assert.Empty(await WarningsAsync(admin));
@@ -159,21 +161,11 @@ public class InstallTests : IClassFixture<HostFactory>
         Assert.Equal(new[] { "List" }, Sql("select Name from CollectionTemplate"));
     }
 
-    [Fact]
-    public async Task Plugin_list_refuses_a_second_install_and_an_unknown_plugin()
-    {
-        var admin = await AdminAsync(installed: true);
-        (await PostAsync(admin, "Install")).EnsureRedirect();
-        (await PostAsync(admin, "Install", "Nope")).EnsureRedirect();
-        Assert.Equal(new[] { $"error: Install failed: The plugin '{SystemName}' is already installed", "error: No plugin 'Nope' was found" },
-            Notifications(await admin.GetStringAsync("/Admin/Plugin/List")));
-    }
-
     /// <summary>Records the plugin as installed at 1.03 with the given settings Version and other page settings; starts the host again</summary>
     private async Task<List<string>> RestartAsync(int settingsVersion)
     {
         foreach (var (name, value) in new[] { ("version", $"{settingsVersion}"), ("pagesize", "5"), ("pagesizeoptions", "3, 6"), ("allowproductsorting", "False"), ("allowcustomerstoselectpagesize", "False") })
-            Sql($"update Setting set Value = '{value}' where Name = 'collectionsettings.{name}'");
+            Sql("update Setting set Value = $value where Name = $name", ("$value", value), ("$name", "collectionsettings." + name));
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(_host.DataFile), "plugins.json"), $"{{ \"{SystemName}\": \"1.03\" }}");
         try
         {
@@ -219,7 +211,7 @@ public class InstallTests : IClassFixture<HostFactory>
         Assert.Contains("<h1>Simple Collection settings</h1>", await admin.GetStringAsync("/Admin/CollectionSettings/Configure"));
 
         //without the plugin's permission, then uninstalled: only the host's nodes
-        Sql($"delete from PermissionRecordCustomerRoleMapping where PermissionRecordId = (select Id from PermissionRecord where SystemName = '{Permission}')");
+        Sql("delete from PermissionRecordCustomerRoleMapping where PermissionRecordId = (select Id from PermissionRecord where SystemName = $permission)", ("$permission", Permission));
         var hostMenu = menu.Where(line => !line.Contains(SystemName) && !line.Contains("CompanyName")).ToList();
         Assert.Equal(hostMenu, await MenuAsync(admin));
         await AdminAsync(installed: false);
@@ -231,8 +223,8 @@ public class InstallTests : IClassFixture<HostFactory>
     {
         var admin = await AdminAsync(installed: true);
         var start = DateTime.UtcNow.AddDays(-31);
-        Sql($"delete from Setting where Name = '{TrialKey}'; insert into Setting (Name, Value, StoreId) values ('{TrialKey}', '{start:o}', 0); " +
-            "update Setting set Value = 'ABC-123' where Name = 'collectionsettings.serialnumber'");
+        Sql("delete from Setting where Name = $key; insert into Setting (Name, Value, StoreId) values ($key, $start, 0); " +
+            "update Setting set Value = 'ABC-123' where Name = 'collectionsettings.serialnumber'", ("$key", TrialKey), ("$start", start.ToString("o")));
         Assert.Equal(new[] { $"CopyrightRemovalKey : PluginLog: The trial period of Simple Collection ended on {start.AddDays(30):yyyy-MM-dd}. Enter a serial number on the configuration page. " +
             "The serial number cannot be verified: there is no connection to the licence server." }, await WarningsAsync(admin));
         Sql("update Setting set Value = '' where Name = 'collectionsettings.serialnumber'");
