@@ -62,7 +62,6 @@ namespace Nop.Core.Domain.Catalog
         public bool UseAjaxCatalogProductsLoading { get; set; }
         public string DefaultViewMode { get; set; } = "grid";
         public bool IgnoreStoreLimitations { get; set; }
-        public bool IgnoreAcl { get; set; }
     }
 }
 
@@ -78,7 +77,6 @@ namespace Nop.Core.Domain.Common
 {
     public class CommonSettings : ISettings
     {
-        public bool UseSystemEmailForContactUsForm { get; set; }
     }
 
     public class GenericAttribute : BaseEntity
@@ -245,7 +243,6 @@ namespace Nop.Core.Domain.Messages
 
     public class MessagesSettings : ISettings
     {
-        public bool UsePopupNotifications { get; set; }
     }
 }
 

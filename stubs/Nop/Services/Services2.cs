@@ -512,10 +512,8 @@ namespace Nop.Services.Plugins
         public string FriendlyName { get; set; }
         public string Group { get; set; }
         public string Version { get; set; }
-        public string Author { get; set; }
         public string Description { get; set; }
         public string FileName { get; set; }
-        public IList<string> SupportedVersions { get; set; } = new List<string>();
         public int DisplayOrder { get; set; }
     }
 

@@ -29,7 +29,6 @@ namespace Nop.Web.Framework.Models
 {
     public record BaseNopModel
     {
-        public Dictionary<string, string> CustomProperties { get; set; } = new();
     }
 
     public record BaseNopEntityModel : BaseNopModel

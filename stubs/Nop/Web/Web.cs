@@ -344,7 +344,6 @@ namespace Nop.Web.Areas.Admin.Models.Catalog
 
     public record AddProductToCategoryModel : BaseNopModel
     {
-        public int CategoryId { get; set; }
         public int[] SelectedProductIds { get; set; }
     }
 }
