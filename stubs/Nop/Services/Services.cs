@@ -472,7 +472,6 @@ namespace Nop.Services.Security
     public interface IPermissionService
     {
         Task<bool> AuthorizeAsync(PermissionRecord permission);
-        Task<bool> AuthorizeAsync(PermissionRecord permission, Customer customer);
         Task InstallPermissionsAsync(IPermissionProvider permissionProvider);
     }
 
@@ -494,11 +493,9 @@ namespace Nop.Services.Security
             _workContext = workContext;
         }
 
-        public virtual async Task<bool> AuthorizeAsync(PermissionRecord permission) =>
-            await AuthorizeAsync(permission, await _workContext.GetCurrentCustomerAsync());
-
-        public virtual async Task<bool> AuthorizeAsync(PermissionRecord permission, Customer customer)
+        public virtual async Task<bool> AuthorizeAsync(PermissionRecord permission)
         {
+            var customer = await _workContext.GetCurrentCustomerAsync();
             if (permission == null || customer == null)
                 return false;
 
