@@ -815,15 +815,12 @@ namespace Nop.Services.Logging
 {
     public enum LogLevel
     {
-        Information = 20,
         Warning = 30,
         Error = 40
     }
 
     public interface ILogger
     {
-        Task InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null);
-        Task InformationAsync(string message, Exception exception = null, Customer customer = null);
         Task WarningAsync(string message, Exception exception = null, Customer customer = null);
         Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
     }
@@ -837,14 +834,11 @@ namespace Nop.Services.Logging
             _logRepository = logRepository;
         }
 
-        public virtual Task InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null) =>
+        protected virtual Task InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null) =>
             _logRepository.InsertAsync(new Log
             {
                 LogLevelId = (int)logLevel, ShortMessage = shortMessage, FullMessage = fullMessage, CustomerId = customer?.Id, CreatedOnUtc = DateTime.UtcNow
             }, false);
-
-        public virtual Task InformationAsync(string message, Exception exception = null, Customer customer = null) =>
-            InsertLogAsync(LogLevel.Information, message, exception?.ToString() ?? string.Empty, customer);
 
         public virtual Task WarningAsync(string message, Exception exception = null, Customer customer = null) =>
             InsertLogAsync(LogLevel.Warning, message, exception?.ToString() ?? string.Empty, customer);
