@@ -99,7 +99,6 @@ namespace Nop.Web.Factories
         private readonly ILocalizationService _localizationService;
         private readonly IPictureService _pictureService;
         private readonly IUrlRecordService _urlRecordService;
-        private readonly Services.Media.IPictureService _pictures;
         private readonly Data.IRepository<ProductPicture> _productPictureRepository;
 
         public ProductModelFactory(ILocalizationService localizationService, IPictureService pictureService, IUrlRecordService urlRecordService,
@@ -108,7 +107,6 @@ namespace Nop.Web.Factories
             _localizationService = localizationService;
             _pictureService = pictureService;
             _urlRecordService = urlRecordService;
-            _pictures = pictureService;
             _productPictureRepository = productPictureRepository;
         }
 
@@ -118,7 +116,7 @@ namespace Nop.Web.Factories
             foreach (var product in products)
             {
                 var productPicture = await _productPictureRepository.Table.Where(pp => pp.ProductId == product.Id).OrderBy(pp => pp.DisplayOrder).FirstOrDefaultAsync();
-                var picture = productPicture == null ? null : await _pictures.GetPictureByIdAsync(productPicture.PictureId);
+                var picture = productPicture == null ? null : await _pictureService.GetPictureByIdAsync(productPicture.PictureId);
                 var name = await _localizationService.GetLocalizedAsync(product, p => p.Name);
                 models.Add(new ProductOverviewModel
                 {
