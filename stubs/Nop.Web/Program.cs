@@ -114,6 +114,8 @@ app.Use(async (context, next) =>
         throw;
     }
 });
+//the browser's icon request is answered here (not found), before the plugins and routes: a plugin's slug route would take it
+app.Map("/favicon.ico", icon => icon.Run(context => Task.FromResult(context.Response.StatusCode = StatusCodes.Status404NotFound)));
 foreach (var startup in startups)
     startup.Configure(app);
 app.UseRouting();
