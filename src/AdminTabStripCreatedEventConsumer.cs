@@ -75,14 +75,11 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
             var lText = localization.GetResource("Plugins.Widgets.MelveVo.SimpleCollection.Collection");
             var link = string.Format("collectioncollection/LinkCollection/?LinkType={0}&LinkTypeId={1}", tabName, tabEntityId);
             var title = @"Admin/MelveVo.SimpleCollection";
-            var url = string.Format("<a href=\"/{0}/{1}\">{2}</a>", title, link, lText);
-            var u = string.Format("<a href=\"/{0}\">{0}</a>", title);
+            var url = string.Format("<a href=\"/{0}/{1}\">{2}</a>", title, link, System.Web.HttpUtility.JavaScriptStringEncode(lText));
 
             var str = new StringBuilder();
             str.AppendLine("<script>$(document).ready(function() {");
             str.AppendLine("$('#" + model + "').append('<li><a><span>" + url + "</span></a></li>');");
-            str.AppendLine("$('#" + model + "').append('<li><a><span>" + u + "</span></a></li>');");
-            str.AppendLine("$('#" + model + "').append('<li><a><span>" + title + "</span></a></li>');");
             str.AppendLine(" });</script>");
 
             eventMessage.BlocksToRender.Add(new HtmlString(str.ToString()));

@@ -39,7 +39,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
 
         public void HandleEvent(EntityDeletedEvent<CollectionProduct> eventMessage)
         {
-            _staticCacheManager.RemoveByPattern(PluginConfigurator.COLLECTIONPICTURE_BY_PATTERN_KEY);
+            _staticCacheManager.RemoveByPattern(PluginConfigurator.COLLECTIONITEMPRODUCT_PATTERN_KEY);
         }
 
         public void HandleEvent(EntityInsertedEvent<CollectionPicture> eventMessage)

@@ -77,7 +77,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
 
                 if (_CollectionSettings.EnabledInfoMessage && !string.IsNullOrWhiteSpace(_CollectionSettings.WidgetZoneInfoMessage))
                 {
-                    var widgetZonesInfoMessage = _CollectionSettings.WidgetZoneInfoMessage.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
+                    var widgetZonesInfoMessage = _CollectionSettings.WidgetZoneInfoMessage.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
                     list.AddRange(widgetZonesInfoMessage);
                 }
 

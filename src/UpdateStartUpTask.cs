@@ -31,8 +31,8 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
             if (collectionSettings.Version < 101)
             {
                 collectionSettings.Version = 101;
-                _settingService.SaveSetting(collectionSettings);
                 _collectionObjectContext.UpdateInstallationScript(collectionSettings.Version);
+                _settingService.SaveSetting(collectionSettings);
             }
         }
 

@@ -391,7 +391,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Components
 
             if (_collectionSettings.EnabledInfoMessage
                 && !string.IsNullOrWhiteSpace(_collectionSettings.WidgetZoneInfoMessage)
-                && _collectionSettings.WidgetZoneInfoMessage.Split(",", StringSplitOptions.RemoveEmptyEntries).ToList().Any(w => w.Equals(widgetZone, StringComparison.InvariantCultureIgnoreCase)))
+                && _collectionSettings.WidgetZoneInfoMessage.Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList().Any(w => w.Equals(widgetZone, StringComparison.InvariantCultureIgnoreCase)))
             {
                 return await InfoMessage(additionalData);
             }

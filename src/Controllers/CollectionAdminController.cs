@@ -864,6 +864,13 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers
             if (!_permissionService.Authorize(CollectionPermissionProvider.AccessManageCollection))
                 return AccessDeniedView();
 
+            if (_workContext.CurrentVendor != null)
+            {
+                var collectionItem = _CollectionService.GetCollectionItemById(model.CollectionItemId);
+                if (collectionItem != null && collectionItem.VendorId != _workContext.CurrentVendor.Id)
+                    return RedirectToAction("List");
+            }
+
             if (model.SelectedProductIds != null)
             {
                 foreach (var id in model.SelectedProductIds)

@@ -90,10 +90,13 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Data
         /// <returns>The number of rows affected</returns>
         public virtual int ExecuteSqlCommand(RawSqlString sql, bool doNotEnsureTransaction = false, int? timeout = null, params object[] parameters)
         {
-            using (var transaction = Database.BeginTransaction())
+            var previousTimeout = Database.GetCommandTimeout();
+            Database.SetCommandTimeout(timeout);
+            using (var transaction = doNotEnsureTransaction ? null : Database.BeginTransaction())
             {
                 var result = Database.ExecuteSqlCommand(sql, parameters);
-                transaction.Commit();
+                transaction?.Commit();
+                Database.SetCommandTimeout(previousTimeout);
                 return result;
             }
         }

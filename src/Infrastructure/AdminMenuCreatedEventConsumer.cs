@@ -41,7 +41,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
 
         var rootMenuItem = eventMessage.RootMenuItem;
 
-        var companyNode = rootMenuItem.ChildNodes.FirstOrDefault(x => x.SystemName == "MelveVo");
+        var companyNode = rootMenuItem.ChildNodes.FirstOrDefault(x => x.SystemName == "MelveVo Plugins");
 
         if (companyNode == null)
         {

@@ -22,7 +22,6 @@ public partial class CollectionImportExportService : ICollectionImportExportServ
     public const string COLUMN_DISPLAY_ORDER = "DisplayOrder";
 
     private const int batchSize = 1000;
-    private const string LocalePrefix = "Admin.MelveVo.Plugin.Misc.SimpleCollection.ImportProducts.";
 
     #endregion
 
@@ -55,7 +54,7 @@ public partial class CollectionImportExportService : ICollectionImportExportServ
     /// Gets a locale resource of the collection import plugin.
     private async Task<string> PrepareMessageAsync(string name, params object[] args)
     {
-        var resource = await _localizationService.GetResourceAsync(LocalePrefix + name);
+        var resource = await _localizationService.GetResourceAsync(name);
         return args.Length == 0 ? resource : string.Format(resource, args);
     }
 

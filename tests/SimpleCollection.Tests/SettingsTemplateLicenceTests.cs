@@ -130,6 +130,7 @@ public class SettingsTemplateLicenceTests : IClassFixture<HostFactory>
         Assert.Contains("<p>Store URL: http://localhost:5000/</p>", page);
         Assert.Contains($"<p>Trial period ends on: {await TrialEndAsync()}</p>", page);
         Assert.Contains("id=\"SerialNumber\" name=\"SerialNumber\" value=\"\"", page);
+        Assert.Contains("<option selected=\"selected\" value=\"home_page_bottom\">home_page_bottom</option>", page);
 
         try
         {

@@ -62,7 +62,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
         {
             IList<string> result = new List<string>();
 
-            string myRealPath = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>().MapPath("/Presentation/Nop.Web/Views/Shared/Components");
+            string myRealPath = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>().MapPath(PluginLog.Folder + "Views/PublicInfo.cshtml");
             try
             {
                 using (XmlTextReader InputStream = new XmlTextReader(myRealPath))

@@ -309,7 +309,7 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 					OverrideTitleAttribute = picture.TitleAttribute,
 					DisplayOrder = x.DisplayOrder
 				};
-			});
+			}).Where(model => model != null);
 		});
 	}
 
