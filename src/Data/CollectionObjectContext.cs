@@ -91,7 +91,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Data
         public virtual int ExecuteSqlCommand(RawSqlString sql, bool doNotEnsureTransaction = false, int? timeout = null, params object[] parameters)
         {
             var previousTimeout = Database.GetCommandTimeout();
-            Database.SetCommandTimeout(timeout);
+            Database.SetCommandTimeout(timeout ?? previousTimeout);
             using (var transaction = doNotEnsureTransaction ? null : Database.BeginTransaction())
             {
                 var result = Database.ExecuteSqlCommand(sql, parameters);
