@@ -47,7 +47,7 @@ public class CollectionModelFactory : ICollectionModelFactory
     private readonly MediaSettings _mediaSettings;
     private bool showDebug;
 
-    // [NOP417] Injecting our custom logger service.
+    // Injecting our custom logger service.
     private readonly ZENDATRALogger _logger;
 
     #endregion
@@ -70,7 +70,7 @@ public class CollectionModelFactory : ICollectionModelFactory
         CatalogSettings catalogSettings,
         SeoSettings seoSettings,
         MediaSettings mediaSettings,
-        // [NOP417] Injecting our custom logger service.
+        // Injecting our custom logger service.
         ZENDATRALogger fnsLogger)
     {
         _productModelFactory = productModelFactory;
@@ -91,7 +91,7 @@ public class CollectionModelFactory : ICollectionModelFactory
         _mediaSettings = mediaSettings;
         showDebug = _collectionSettings.showDebugInfo;
 
-        // [NOP417] Injecting our custom logger service.
+        // Injecting our custom logger service.
         _logger = fnsLogger;
     }
 
@@ -100,7 +100,6 @@ public class CollectionModelFactory : ICollectionModelFactory
     #region Utilities
 
     /// <summary>
-    /// [NOP417]
     /// Helper method to log messages with our custom logger service.
     /// </summary>
     /// <param name="message">The message to log</param>
@@ -222,7 +221,7 @@ public class CollectionModelFactory : ICollectionModelFactory
 
         if(prepareFull) {
 
-            // [NOP417] Preparing variables with our module path to avoid writing it down many times
+            // Preparing variables with our module path to avoid writing it down many times
             model.PluginPath = PluginLog.Folder;
 
             //prepare model description
@@ -335,7 +334,7 @@ public class CollectionModelFactory : ICollectionModelFactory
 
             model.DisplayBreadcrumb = true;
             model.Breadcrumb.Enabled = true;
-            // [NOP417] Manually handling display of breadcrumb
+            // Manually handling display of breadcrumb
             #region Breadcrumb Section
             if (manufacturer != null) {
                 model.Breadcrumb.Items.Add(new CollectionBreadCrumbModel.BreadCrumbItem {

@@ -10,7 +10,9 @@ using Nop.Services.Localization;
 
 namespace MelveVo.Plugin.Misc.SimpleCollection.Services;
 
+/// <summary>
 /// Exports and imports product membership of vendor collections.
+/// </summary>
 public partial class CollectionImportExportService : ICollectionImportExportService
 {
     #region Constants
@@ -51,14 +53,18 @@ public partial class CollectionImportExportService : ICollectionImportExportServ
 
     #region Utilities
 
+    /// <summary>
     /// Gets a locale resource of the collection import plugin.
+    /// </summary>
     private async Task<string> PrepareMessageAsync(string name, params object[] args)
     {
         var resource = await _localizationService.GetResourceAsync(name);
         return args.Length == 0 ? resource : string.Format(resource, args);
     }
 
+    /// <summary>
     /// Normalizes a header name: lower-case, without spaces or punctuation.
+    /// </summary>
     private static string NormalizeColumnName(string column)
     {
         var normalized = new string((column ?? string.Empty).Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
@@ -73,7 +79,9 @@ public partial class CollectionImportExportService : ICollectionImportExportServ
         };
     }
 
+    /// <summary>
     /// Tries to parse the specified cell value as an integer (e.g. "12" or "12.0").
+    /// </summary>
     private static bool TryParseInt(string value, out int result)
     {
         if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out result))
@@ -94,9 +102,11 @@ public partial class CollectionImportExportService : ICollectionImportExportServ
 
     #region Methods
 
+    /// <summary>
     /// Prepares the rows for exporting the membership of the collections.
-    /// The collections to export.
-    /// The header row followed by one row per product of a collection.
+    /// </summary>
+    /// <param name="collections">The collections to export.</param>
+    /// <returns>The header row followed by one row per product of a collection.</returns>
     private async Task<IList<object[]>> PrepareExportDataAsync(IList<CollectionItem> collections)
     {
         IList<object[]> returnData = new List<object[]>
@@ -135,9 +145,11 @@ public partial class CollectionImportExportService : ICollectionImportExportServ
         return returnData;
     }
 
+    /// <summary>
     /// Exports the membership of the collections to xlsx format.
-    /// The collections to export.
-    /// The result in xlsx format.
+    /// </summary>
+    /// <param name="collections">The collections to export.</param>
+    /// <returns>The result in xlsx format.</returns>
     public virtual async Task<byte[]> ExportProductsToXlsxAsync(IList<CollectionItem> collections)
     {
         var data = await PrepareExportDataAsync(collections);
@@ -145,21 +157,25 @@ public partial class CollectionImportExportService : ICollectionImportExportServ
         return CollectionMappingFile.WriteXlsx(ExportSheetName, data, new double[] { 14, 40, 24, 50, 14 });
     }
 
+    /// <summary>
     /// Exports the membership of the collections to csv format.
-    /// The collections to export.
-    /// The result in csv format.
+    /// </summary>
+    /// <param name="collections">The collections to export.</param>
+    /// <returns>The result in csv format.</returns>
     public virtual async Task<byte[]> ExportProductsToCsvAsync(IList<CollectionItem> collections)
     {
         return CollectionMappingFile.WriteCsv(await PrepareExportDataAsync(collections));
     }
 
+    /// <summary>
     /// Imports product membership from xlsx or csv format.
-    /// The contents of the file.
-    /// 
+    /// </summary>
+    /// <param name="bytes">The contents of the file.</param>
+    /// <param name="removeMissingProducts">
     ///     if false, products missing from the file keep their position in the collections;
     ///     otherwise they are removed from the collections.
-    ///     
-    /// A task that represents the result of the import.
+    /// </param>
+    /// <returns>A task that represents the result of the import.</returns>
     public virtual async Task<CollectionImportResult> ImportProductsAsync(byte[] bytes, bool removeMissingProducts)
     {
         var result = new CollectionImportResult();

@@ -127,7 +127,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
 
         #endregion
 
-        #region Methodss
+        #region Methods
         public async Task<IActionResult> Configure()
         {
             if (!await _permissionService.AuthorizeAsync(CollectionPermissionProvider.AccessManageCollection))

@@ -99,7 +99,7 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 
 	#endregion
 
-    #region Admin mtething here
+    #region Collections
 
     protected virtual void PrepareCollectionSearchModel(CollectionSearchModel searchModel, CollectionItem collectionItem)
 	{
