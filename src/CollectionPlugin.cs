@@ -199,7 +199,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
 
             if (rootPluginNodeCatalog != null)
             {
-                var procurementNode = rootPluginNodeCatalog.ChildNodes;
+                var catalogChildNodes = rootPluginNodeCatalog.ChildNodes;
 
                 var plugin = new SiteMapNode
                 {
@@ -212,7 +212,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
                     SystemName = "MelveVo.Plugin.Misc.SimpleCollection.Manage",
                     IconClass = "fa-dot-circle-o"
                 };
-                procurementNode.Insert(3, plugin);
+                catalogChildNodes.Insert(3, plugin);
 
             }
 

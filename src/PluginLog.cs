@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
         public static string SystemName3 => nameof(MelveVo) + "_Plugin.Misc." + nameof(SimpleCollection);
         public static string Folder => "~/Plugins/" + nameof(MelveVo) + ".Plugin/" + nameof(MelveVo) + "_Plugin." + nameof(SimpleCollection) + "/";
 
-        public const string Msg_003 = ": ";
+        public const string MessageSeparator = ": ";
         public const int ReleaseVersion = 104;
         public static DateTime NopCommerceReleaseDate => new DateTime(2022, 12, 20);
     }

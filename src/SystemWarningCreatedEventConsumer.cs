@@ -25,7 +25,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
         eventMessage.SystemWarnings.Add(new SystemWarningModel
         {
             Level = SystemWarningLevel.CopyrightRemovalKey,
-            Text = PluginLog.SystemName + PluginLog.Msg_003 + messageAboutLicence,
+            Text = PluginLog.SystemName + PluginLog.MessageSeparator + messageAboutLicence,
             DontEncode = true
         });
     }

@@ -179,13 +179,13 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Components
             }
 
             var currentStore = await _storeContext.GetCurrentStoreAsync();
-            var collectionsByProductKey = _staticCacheManager.PrepareKeyForDefaultCache(
+            var collectionsByManufacturerKey = _staticCacheManager.PrepareKeyForDefaultCache(
                 ModelCacheEventConsumer.CollectionsByManufacturerKey,
                 manufacturerId,
                 currentStore.Id,
                 await PrepareCustomerRolesAsync());
-            var ci = await _staticCacheManager.GetAsync(
-                collectionsByProductKey,
+            var manufacturerCollectionItems = await _staticCacheManager.GetAsync(
+                collectionsByManufacturerKey,
                 async () =>
                 {
                     var items = await _collectionService.SearchCollectionsAsync(
@@ -193,7 +193,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Components
                         ProductSortingEnum.Position, false, false, true);
                     return items.ToList();
                 });
-            var collectionItems = ci.Where(c => c.ShowOnManufactrurerPage).ToList();
+            var collectionItems = manufacturerCollectionItems.Where(c => c.ShowOnManufactrurerPage).ToList();
 
             if (_showDebugInfo) await WriteLog($"{Seed.bol("", 60158)}{manufacturerId}{Seed.bol("", 60586)}{collectionItems.Count()}");
 

@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers
         private string _viewname = "";
         private bool _IsExpiredLicense;
         private bool _IsRegisted;
-        private readonly ZENDATRALogger _fnslogger;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         #endregion
 
@@ -127,7 +127,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers
             this._IsRegisted = vsn.IsRegisted;
             this._viewname = vsn.StoreUrl;
             this._showDebugInfo = _CollectionSettings.showDebugInfo;
-            this._fnslogger = new ZENDATRALogger(_showDebugInfo);
+            this._zendatraLogger = new ZENDATRALogger(_showDebugInfo);
 
         }
 
@@ -141,7 +141,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers
         {
             if (_showDebugInfo)
             {
-                _fnslogger.LogMessage(v);
+                _zendatraLogger.LogMessage(v);
             }
         }
 

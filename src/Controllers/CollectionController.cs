@@ -26,7 +26,7 @@ using MelveVo.Plugin.Misc.SimpleCollection.Domain;
 using MelveVo.Plugin.Misc.SimpleCollection.Factories;
 using MelveVo.Plugin.Misc.SimpleCollection.Models;
 using MelveVo.Plugin.Misc.SimpleCollection.Services;
-using ResolveViewPATH = MelveVo.Plugin.Misc.SimpleCollection.Helpers.ResolveViewPathHelper;
+using MelveVo.Plugin.Misc.SimpleCollection.Helpers;
 using MelveVo.Plugin.Misc.SimpleCollection.Security;
 
 namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers;
@@ -176,9 +176,9 @@ public class CollectionController : BasePublicController
 		}		
 
         if (_debug) await LogAsync("CollectionSlug=" + SeName);
-        var collectionService= EngineContext.Current.Resolve<IUrlRecordService>();  
+        var urlRecordService= EngineContext.Current.Resolve<IUrlRecordService>();  
         string seName = SeName;
-        var urlRecord = await collectionService.GetBySlugAsync(seName);
+        var urlRecord = await urlRecordService.GetBySlugAsync(seName);
         if (urlRecord == null)
         {
             return RedirectToAction("Index", "Home");
@@ -186,8 +186,8 @@ public class CollectionController : BasePublicController
 		if (_debug) await LogAsync($"urlRecord.EntityName={urlRecord.EntityName} | urlRecord.EntityId={urlRecord.EntityId}");
         if (urlRecord.EntityName.Equals("CollectionItem"))
         {
-            var _workContextOG = EngineContext.Current.Resolve<IWorkContext>();
-            var currentLanguage = await _workContextOG.GetWorkingLanguageAsync();
+            var workContext = EngineContext.Current.Resolve<IWorkContext>();
+            var currentLanguage = await workContext.GetWorkingLanguageAsync();
             if (currentLanguage.Id != urlRecord.LanguageId)
             {
                 var urlLanguage = await EngineContext.Current.Resolve<ILanguageService>().GetLanguageByIdAsync(urlRecord.LanguageId);
@@ -195,13 +195,13 @@ public class CollectionController : BasePublicController
                 {
                     if (urlLanguage.Published)
                     {
-                        await _workContextOG.SetWorkingLanguageAsync(urlLanguage);
+                        await workContext.SetWorkingLanguageAsync(urlLanguage);
                     }
                 }
             }
             if (!urlRecord.IsActive)
             {
-                var activeSlug = await collectionService.GetActiveSlugAsync(urlRecord.EntityId, urlRecord.EntityName, urlRecord.LanguageId);
+                var activeSlug = await urlRecordService.GetActiveSlugAsync(urlRecord.EntityId, urlRecord.EntityName, urlRecord.LanguageId);
                 if (!string.IsNullOrWhiteSpace(activeSlug))
                 {
                     if (!activeSlug.Equals(SeName, StringComparison.InvariantCultureIgnoreCase))
@@ -257,7 +257,7 @@ public class CollectionController : BasePublicController
         //activity log
 		await _customerActivityService.InsertActivityAsync(ZENDATRA_SC_Defaults.C_Activity_Add, string.Format(await  _localizationService.GetResourceAsync("ActivityLog.PublicStore.ViewCollection"), collection.Name), collection);
 
-        return View(await ResolveViewPATH.GetThemesPathAsync($"Components/CollectionZENDATRA/{model.ProductTemplateViewPath}/{model.ProductTemplateViewPath}.cshtml"), model);
+        return View(await ResolveViewPathHelper.GetThemesPathAsync($"Components/CollectionZENDATRA/{model.ProductTemplateViewPath}/{model.ProductTemplateViewPath}.cshtml"), model);
     }
 
     /// <summary>
@@ -282,7 +282,7 @@ public class CollectionController : BasePublicController
         //prepare model
         var model = await _collectionModelFactory.PrepareCollectionProductsModelAsync(collection, command ?? new CatalogProductsCommand());
 
-        return PartialView(await ResolveViewPATH.GetThemesPathAsync("Components/CollectionZENDATRA/_CollectionProducts.cshtml"), model);
+        return PartialView(await ResolveViewPathHelper.GetThemesPathAsync("Components/CollectionZENDATRA/_CollectionProducts.cshtml"), model);
     }
 
     /// <summary>
@@ -305,7 +305,7 @@ public class CollectionController : BasePublicController
             PluginPath=PluginLog.Folder,
         };
 
-        return View(await ResolveViewPATH.GetThemesPathAsync("Components/CollectionZENDATRA/_CollectionEmailAFriend.cshtml"), model);
+        return View(await ResolveViewPathHelper.GetThemesPathAsync("Components/CollectionZENDATRA/_CollectionEmailAFriend.cshtml"), model);
     }
 
     /// <summary>
@@ -350,7 +350,7 @@ public class CollectionController : BasePublicController
             model.PluginPath = PluginLog.Folder;
             model.SuccessfullySent = true;
             model.Result = await _localizationService.GetResourceAsync("Collections.EmailAFriend.SuccessfullySent");
-            return View(await ResolveViewPATH.GetThemesPathAsync("Components/CollectionZENDATRA/_CollectionEmailAFriend.cshtml"), model);
+            return View(await ResolveViewPathHelper.GetThemesPathAsync("Components/CollectionZENDATRA/_CollectionEmailAFriend.cshtml"), model);
         }
 
         //If we got this far, something failed, redisplay form
@@ -359,7 +359,7 @@ public class CollectionController : BasePublicController
         model.CollectionSeName = await _urlRecordService.GetSeNameAsync(collection);
         model.DisplayCaptcha = _captchaSettings.Enabled && _captchaSettings.ShowOnEmailProductToFriendPage;
         model.PluginPath = PluginLog.Folder;
-        return View(await ResolveViewPATH.GetThemesPathAsync("Components/CollectionZENDATRA/_CollectionEmailAFriend.cshtml"), model);
+        return View(await ResolveViewPathHelper.GetThemesPathAsync("Components/CollectionZENDATRA/_CollectionEmailAFriend.cshtml"), model);
     }
 
     #endregion

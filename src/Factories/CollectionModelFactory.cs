@@ -71,7 +71,7 @@ public class CollectionModelFactory : ICollectionModelFactory
         SeoSettings seoSettings,
         MediaSettings mediaSettings,
         // Injecting our custom logger service.
-        ZENDATRALogger fnsLogger)
+        ZENDATRALogger zendatraLogger)
     {
         _productModelFactory = productModelFactory;
         _catalogModelFactory = catalogModelFactory;
@@ -92,7 +92,7 @@ public class CollectionModelFactory : ICollectionModelFactory
         showDebug = _collectionSettings.showDebugInfo;
 
         // Injecting our custom logger service.
-        _logger = fnsLogger;
+        _logger = zendatraLogger;
     }
 
     #endregion
@@ -245,11 +245,11 @@ public class CollectionModelFactory : ICollectionModelFactory
             //prepare picture model
             var defaultPictureSize = _mediaSettings.ProductDetailsPictureSize;
 
-            var cachedPictureModel = _cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.CollectionPicturesModelKey,
+            var cachedPictureModelKey = _cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.CollectionPicturesModelKey,
                     collection.Id, defaultPictureSize, (await _workContext.GetWorkingLanguageAsync()).Id,
                         _webHelper.IsCurrentConnectionSecured(), (await _storeContext.GetCurrentStoreAsync()).Id);
 
-            var pictureModel = await _cacheManager.GetAsync(cachedPictureModel, async () =>
+            var pictureModel = await _cacheManager.GetAsync(cachedPictureModelKey, async () =>
             {
                 //collection picture cache
                 IList<global::Nop.Core.Domain.Media.Picture> pictures = new List<global::Nop.Core.Domain.Media.Picture>();
@@ -352,11 +352,11 @@ public class CollectionModelFactory : ICollectionModelFactory
             var defaultPictureSize = _collectionSettings.CollectionThumbPictureSize;
 
             //prepare picture model
-            var cachedPictureModel = _cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.CollectionDefaultPictureModelKey,
+            var cachedPictureModelKey = _cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.CollectionDefaultPictureModelKey,
                     collection.Id, defaultPictureSize, true, (await _workContext.GetWorkingLanguageAsync()).Id,
                         _webHelper.IsCurrentConnectionSecured(), (await _storeContext.GetCurrentStoreAsync()).Id);
 
-            model.DefaultPictureModel = await _cacheManager.GetAsync(cachedPictureModel, async () =>
+            model.DefaultPictureModel = await _cacheManager.GetAsync(cachedPictureModelKey, async () =>
             {
                 var picture = (await _collectionService.GetCollectionPicturesByCollectionItemIdAsync(collection.Id, true)).FirstOrDefault();
 

@@ -11,18 +11,18 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Models
         private string _shortDescription;
         private string _fullDescription;
         private string _description;
-        private string _pTemplateViewPath;
+        private string _productTemplateViewPath;
         private string _metaKeywords;
         private string _metaDescription;
         private string _metaTitle;
         private string _seName;
-        private bool _displayDefaultPictureZoom;
+        private bool _defaultPictureZoomEnabled;
         private PictureModel _defaultPictureModel;
         private IList<PictureModel> _pictureModels;
         private IList<ManufacturerBriefInfoModel> _manufacturers;
-        private CatalogProductsModel _collectionProductModel;
+        private CatalogProductsModel _catalogProductsModel;
         private string _pluginPath;
-        private IList<ProductOverviewModel> _productOverviewModel;
+        private IList<ProductOverviewModel> _products;
         private bool _emailAFriendEnabled;
         private string _pageShareCode;
         private bool _displayBreadcrumb;
@@ -63,8 +63,8 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Models
 
         public string ProductTemplateViewPath
         {
-            get { return _pTemplateViewPath; }
-            set { _pTemplateViewPath = value; }
+            get { return _productTemplateViewPath; }
+            set { _productTemplateViewPath = value; }
         }
 
         public string MetaKeywords
@@ -93,8 +93,8 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Models
 
         public bool DefaultPictureZoomEnabled
         {
-            get { return _displayDefaultPictureZoom; }
-            set { _displayDefaultPictureZoom = value; }
+            get { return _defaultPictureZoomEnabled; }
+            set { _defaultPictureZoomEnabled = value; }
         }
 
         public PictureModel DefaultPictureModel
@@ -117,8 +117,8 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Models
 
         public CatalogProductsModel CatalogProductsModel
         {
-            get { return _collectionProductModel; }
-            set { _collectionProductModel = value; }
+            get { return _catalogProductsModel; }
+            set { _catalogProductsModel = value; }
         }
 
         public string PluginPath
@@ -129,8 +129,8 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Models
 
         public IList<ProductOverviewModel> Products
         {
-            get { return _productOverviewModel; }
-            set { _productOverviewModel = value; }
+            get { return _products; }
+            set { _products = value; }
         }
 
         public bool EmailAFriendEnabled

@@ -32,9 +32,9 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
 
         #region Fields
 
-        private readonly IRepository<CollectionItem> _collectionItemMaprepository;
-        private readonly IRepository<CollectionProduct> _collectionProductmaprepository;
-        private readonly IRepository<CollectionPicture> _collectionPicturemaprepository;
+        private readonly IRepository<CollectionItem> _collectionItemRepository;
+        private readonly IRepository<CollectionProduct> _collectionProductRepository;
+        private readonly IRepository<CollectionPicture> _collectionPictureRepository;
         private readonly IRepository<Product> _productRepository;
         private readonly IRepository<LocalizedProperty> _localizedPropertyRepository;
         private readonly IAclService _aclService;
@@ -53,9 +53,9 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
         /// <summary>
         /// Ctor
         /// </summary>
-        public CollectionService(IRepository<CollectionItem> collectionItemMaprepository,
-            IRepository<CollectionProduct> collectionProductmaprepository,
-            IRepository<CollectionPicture> collectionCategorymaprepository,
+        public CollectionService(IRepository<CollectionItem> collectionItemRepository,
+            IRepository<CollectionProduct> collectionProductRepository,
+            IRepository<CollectionPicture> collectionPictureRepository,
             IRepository<Product> productRepository,
             IRepository<LocalizedProperty> localizedPropertyRepository,
             IAclService aclService, IStoreMappingService storeMappingService,
@@ -66,9 +66,9 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             CatalogSettings catalogSettings,
             ZENDATRALogger zendatraLogger)
         {
-            _collectionItemMaprepository = collectionItemMaprepository;
-            _collectionProductmaprepository = collectionProductmaprepository;
-            _collectionPicturemaprepository = collectionCategorymaprepository;
+            _collectionItemRepository = collectionItemRepository;
+            _collectionProductRepository = collectionProductRepository;
+            _collectionPictureRepository = collectionPictureRepository;
             _productRepository = productRepository;
             _localizedPropertyRepository = localizedPropertyRepository;
             _aclService = aclService;
@@ -88,7 +88,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
         /// Logger
         /// </summary>
         /// <param name="message"></param>
-        private async Task Logger(string message)
+        private async Task LogAsync(string message)
         {
             if (_showDebugInfo)
             {
@@ -109,7 +109,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionItem == null)
                 throw new ArgumentNullException(nameof(collectionItem));
 
-            await _collectionItemMaprepository.InsertAsync(collectionItem);
+            await _collectionItemRepository.InsertAsync(collectionItem);
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionItemId == 0)
                 return null;
 
-            return await _collectionItemMaprepository.GetByIdAsync(collectionItemId, cache => null);
+            return await _collectionItemRepository.GetByIdAsync(collectionItemId, cache => null);
         }
 
 
@@ -133,7 +133,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
         /// <returns>Collection items</returns>
         public virtual async Task<IList<CollectionItem>> GetCollectionItemsByIdsAsync(int[] collectionItemIds)
         {
-            return await _collectionItemMaprepository.GetByIdsAsync(collectionItemIds);
+            return await _collectionItemRepository.GetByIdsAsync(collectionItemIds);
         }
 
 
@@ -157,13 +157,13 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             ProductSortingEnum orderBy = ProductSortingEnum.Position, bool showOnHomePage = false, bool showHidden = false,
             bool? overridePublished = null)
         {
-            var query = _collectionItemMaprepository.Table.Where(c => !c.Deleted);
+            var query = _collectionItemRepository.Table.Where(c => !c.Deleted);
 
             if (!string.IsNullOrWhiteSpace(collectionName))
                 query = query.Where(c => c.Name.Contains(collectionName));
 
             if (productId > 0)
-                query = query.Where(c => _collectionProductmaprepository.Table.Any(cp => cp.CollectionItemId == c.Id && cp.ProductId == productId));
+                query = query.Where(c => _collectionProductRepository.Table.Any(cp => cp.CollectionItemId == c.Id && cp.ProductId == productId));
 
             if (manufacturerId > 0)
                 query = query.Where(c => c.ManufacturerId == manufacturerId);
@@ -199,7 +199,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
                 throw new ArgumentNullException(nameof(collectionItem));
 
 
-            await _collectionItemMaprepository.UpdateAsync(collectionItem);
+            await _collectionItemRepository.UpdateAsync(collectionItem);
 
         }
 
@@ -213,7 +213,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionItem == null)
                 throw new ArgumentNullException(nameof(collectionItem));
 
-            await _collectionItemMaprepository.DeleteAsync(collectionItem);
+            await _collectionItemRepository.DeleteAsync(collectionItem);
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (pageSize == int.MaxValue)
                 pageSize = 2147483646;
 
-            return await _collectionProductmaprepository.GetAllPagedAsync(query =>
+            return await _collectionProductRepository.GetAllPagedAsync(query =>
             {
                 query = query.Where(pc => pc.CollectionItemId == collectionItemId);
 
@@ -276,7 +276,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
 
             products = await _aclService.ApplyAcl(products, customer);
 
-            products = products.Join(_collectionProductmaprepository.Table, p => p.Id, pc => pc.ProductId, (p, pc) => new { p, pc }).Where(pc => pc.pc.CollectionItemId == collectionItemId).OrderBy(pc => pc.pc.DisplayOrder).ThenBy(pc => pc.pc.Id).Select(r => r.p);
+            products = products.Join(_collectionProductRepository.Table, p => p.Id, pc => pc.ProductId, (p, pc) => new { p, pc }).Where(pc => pc.pc.CollectionItemId == collectionItemId).OrderBy(pc => pc.pc.DisplayOrder).ThenBy(pc => pc.pc.Id).Select(r => r.p);
 
             var localizedPropertyQueryCollectionItems = _localizedPropertyRepository;
 
@@ -299,7 +299,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionProductId == 0)
                 return null;
 
-            return await _collectionProductmaprepository.GetByIdAsync(collectionProductId);
+            return await _collectionProductRepository.GetByIdAsync(collectionProductId);
         }
 
 
@@ -312,7 +312,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionProduct == null)
                 throw new ArgumentNullException(nameof(collectionProduct));
 
-            await _collectionProductmaprepository.DeleteAsync(collectionProduct);
+            await _collectionProductRepository.DeleteAsync(collectionProduct);
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionProduct == null)
                 throw new ArgumentNullException(nameof(collectionProduct));
 
-            await _collectionProductmaprepository.InsertAsync(collectionProduct);
+            await _collectionProductRepository.InsertAsync(collectionProduct);
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionProduct == null)
                 throw new ArgumentNullException(nameof(collectionProduct));
 
-            await _collectionProductmaprepository.UpdateAsync(collectionProduct);
+            await _collectionProductRepository.UpdateAsync(collectionProduct);
         }
 
 
@@ -356,7 +356,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
 
             foreach (var batch in collectionItems.Chunk(_maxProductsInQuery))
             {
-                var batchResult = await _collectionProductmaprepository.Table.Where(pc => batch.Contains(pc.CollectionItemId)).ToListAsync();
+                var batchResult = await _collectionProductRepository.Table.Where(pc => batch.Contains(pc.CollectionItemId)).ToListAsync();
 
                 result.AddRange(batchResult);
             }
@@ -377,17 +377,17 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
         {
             foreach (var batch in (toDelete ?? new List<CollectionProduct>()).Chunk(_maxProductsInQuery))
             {
-                await _collectionProductmaprepository.DeleteAsync(batch.ToList(), false);
+                await _collectionProductRepository.DeleteAsync(batch.ToList(), false);
             }
 
             if (toUpdate?.Count > 0)
             {
-                await _collectionProductmaprepository.UpdateAsync(toUpdate, false);
+                await _collectionProductRepository.UpdateAsync(toUpdate, false);
             }
 
             foreach (var batch in (toInsert ?? new List<CollectionProduct>()).Chunk(_maxProductsInQuery))
             {
-                await _collectionProductmaprepository.InsertAsync(batch.ToList(), false);
+                await _collectionProductRepository.InsertAsync(batch.ToList(), false);
             }
 
             //clear cache
@@ -408,7 +408,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionItem_id == 0)
                 return new List<CollectionPicture>();
 
-            var query = _collectionPicturemaprepository.Table;
+            var query = _collectionPictureRepository.Table;
 
             query = query.Where(pc => pc.CollectionItemId == collectionItem_id);
             query = query.OrderBy(pc => pc.DisplayOrder).ThenBy(pc => pc.Id);
@@ -431,7 +431,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionPictureId == 0)
                 return null;
 
-            return await _collectionPicturemaprepository.GetByIdAsync(collectionPictureId);
+            return await _collectionPictureRepository.GetByIdAsync(collectionPictureId);
         }
 
 
@@ -444,7 +444,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionPicture == null)
                 throw new ArgumentNullException(nameof(collectionPicture));
 
-            await _collectionPicturemaprepository.DeleteAsync(collectionPicture);
+            await _collectionPictureRepository.DeleteAsync(collectionPicture);
 
         }
 
@@ -457,7 +457,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionPicture == null)
                 throw new ArgumentNullException(nameof(collectionPicture));
 
-            await _collectionPicturemaprepository.InsertAsync(collectionPicture);
+            await _collectionPictureRepository.InsertAsync(collectionPicture);
 
         }
 
@@ -471,7 +471,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (collectionPicture == null)
                 throw new ArgumentNullException(nameof(collectionPicture));
 
-            await _collectionPicturemaprepository.UpdateAsync(collectionPicture);
+            await _collectionPictureRepository.UpdateAsync(collectionPicture);
 
         }
 

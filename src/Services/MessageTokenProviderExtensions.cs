@@ -27,13 +27,13 @@ public static class MessageTokenProviderExtensions
 {
     public static async Task AddCollectionTokensAsync(this IMessageTokenProvider messageTokenProvider, IList<Token> tokens, CollectionItem collection, int languageId)
     {
-        var _eventPublisher = EngineContext.Current.Resolve<IEventPublisher>();
-        var _localizationService = EngineContext.Current.Resolve<ILocalizationService>();
-        var _urlRecordService = EngineContext.Current.Resolve<IUrlRecordService>();
+        var eventPublisher = EngineContext.Current.Resolve<IEventPublisher>();
+        var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
+        var urlRecordService = EngineContext.Current.Resolve<IUrlRecordService>();
 
         tokens.Add(new Token("Simple.Collection.Id", collection.Id.ToString()));
-        tokens.Add(new Token("Simple.Collection.Name", await _localizationService.GetLocalizedAsync(collection, x => x.Name, languageId)));
-        tokens.Add(new Token("Simple.Collection.ShortDescription", await _localizationService.GetLocalizedAsync(collection, x => x.ShortDescription, languageId), true));
+        tokens.Add(new Token("Simple.Collection.Name", await localizationService.GetLocalizedAsync(collection, x => x.Name, languageId)));
+        tokens.Add(new Token("Simple.Collection.ShortDescription", await localizationService.GetLocalizedAsync(collection, x => x.ShortDescription, languageId), true));
         tokens.Add(new Token("Simple.Collection.MainImageUrl", ""));
         tokens.Add(new Token("Simple.Collection.MiniImageUrl", ""));
 
@@ -42,12 +42,12 @@ public static class MessageTokenProviderExtensions
             throw new Exception("Current store cannot be loaded");
 
         var storeUrl = store.Url;
-        var seName = await _urlRecordService.GetSeNameAsync(collection);
+        var seName = await urlRecordService.GetSeNameAsync(collection);
         var url = string.Format("{0}{1}", storeUrl, seName);
 
         tokens.Add(new Token("Simple.Collection.URL", url, true));
         
         //event notification
-        await _eventPublisher.EntityTokensAddedAsync(collection, tokens);
+        await eventPublisher.EntityTokensAddedAsync(collection, tokens);
     }
 }

@@ -67,7 +67,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
         #endregion
 
         private bool _enableDebugLog;
-        private readonly ZENDATRALogger zendaTraLogger;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         #region Ctor
 
@@ -115,17 +115,17 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
             _logger = logger;
             _testDataPlugin = testDataPlugin;
             _enableDebugLog = _collectionSettings.showDebugInfo;
-            zendaTraLogger = zendatraLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         #endregion
 
         #region Utilities
 
-        private async Task LogErrorAsync(string message)
+        private async Task LogAsync(string message)
         {
             if (_enableDebugLog)
-                await zendaTraLogger.LogMessageAsync(message);
+                await _zendatraLogger.LogMessageAsync(message);
         }
         private void ErrorNotification(string message, bool encode = true)
         {
@@ -508,10 +508,10 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
 
                 for (var i = 0; i < collectionItems.Count; i++)
                 {
-                    var collecitonItem = collectionItems[i];
-                    if (vendor == null || collecitonItem.VendorId == vendor.Id)
+                    var collectionItem = collectionItems[i];
+                    if (vendor == null || collectionItem.VendorId == vendor.Id)
                     {
-                        await _collectionService.DeleteCollectionItemAsync(collecitonItem);
+                        await _collectionService.DeleteCollectionItemAsync(collectionItem);
                     }
                 }
             }
@@ -581,7 +581,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
                         return RedirectToAction(nameof(List));
                     }
 
-                    await LogErrorAsync($"Import completed: file '{importFile.FileName}', inserted={result.Inserted}, updated={result.Updated}, unchanged={result.Unchanged}, removed={result.Removed}, errors={result.Errors.Count}");
+                    await LogAsync($"Import completed: file '{importFile.FileName}', inserted={result.Inserted}, updated={result.Updated}, unchanged={result.Unchanged}, removed={result.Removed}, errors={result.Errors.Count}");
 
                     SuccessNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.SimpleCollection.Admin.ImportExcel.Point"), result.Inserted, result.Updated, result.Unchanged, result.Removed));
 
@@ -913,8 +913,8 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
                 }
             }
 
-            var collectionProduct = await _collectionService.GetCollectionProductsByCollectionItemIdAsync(id, 0, int.MaxValue - 1, false);
-            var collectionProductToDelete = collectionProduct.Where(p => p.ProductId == entityid).FirstOrDefault();
+            var collectionProducts = await _collectionService.GetCollectionProductsByCollectionItemIdAsync(id, 0, int.MaxValue - 1, false);
+            var collectionProductToDelete = collectionProducts.Where(p => p.ProductId == entityid).FirstOrDefault();
             if (collectionProductToDelete == null)
                 throw new ArgumentException("No collection product found with the specified id");
 

@@ -36,8 +36,8 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
         private readonly INotificationService _notificationService;
         private readonly IStaticCacheManager _staticCacheManager;
         private readonly TestDataPlugin _testDataPlugin;
-        private readonly bool CONFUSION_LOG = false;
-        private readonly ZENDATRALogger _fnsLogger;
+        private readonly bool DIAGNOSTIC_LOG = false;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         public CollectionSettingsController(ISettingService settingService,
             IPermissionService permissionService,
@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
             INotificationService notificationService,
             IStaticCacheManager staticCacheManager,
             TestDataPlugin testDataPlugin,
-            ZENDATRALogger fnsLogger)
+            ZENDATRALogger zendatraLogger)
         {
             _settingService = settingService;
             _permissionService = permissionService;
@@ -53,7 +53,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
             _notificationService = notificationService;
             _staticCacheManager = staticCacheManager;
             _testDataPlugin = testDataPlugin;
-            _fnsLogger = fnsLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         #region Utilities
@@ -62,19 +62,19 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
         {
             IList<string> result = new List<string>();
 
-            string myRealPath = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>().MapPath(PluginLog.Folder + "Views/PublicInfo.cshtml");
+            string zonesFilePath = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>().MapPath(PluginLog.Folder + "Views/PublicInfo.cshtml");
             try
             {
-                using (XmlTextReader InputStream = new XmlTextReader(myRealPath))
+                using (XmlTextReader reader = new XmlTextReader(zonesFilePath))
                 {
-                    InputStream.XmlResolver = null;
+                    reader.XmlResolver = null;
 
-                    while (InputStream.Read())
+                    while (reader.Read())
                     {
-                        switch (InputStream.NodeType)
+                        switch (reader.NodeType)
                         {
                             case XmlNodeType.Text:
-                                result.Add(InputStream.Value);
+                                result.Add(reader.Value);
                                 break;
                             case XmlNodeType.Element:
                                 break;
@@ -119,9 +119,9 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
 
         private async Task AddDiagnosticInformation(string message)
         {
-            if (CONFUSION_LOG)
+            if (DIAGNOSTIC_LOG)
             {
-                await _fnsLogger.LogMessageAsync(message);
+                await _zendatraLogger.LogMessageAsync(message);
             }
         }
 
@@ -145,21 +145,21 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
             IList<string> zoneNames = await GetAvailableWidgetZones();
 
             // zone name for home page
-            foreach (var zonName in zoneNames.Where(s => s.StartsWith("home", StringComparison.InvariantCultureIgnoreCase)))
-                model.AvailableWidgetZonesHomePage.Add(new SelectListItem { Text = zonName, Value = zonName, Selected = zonName.Equals(model.WidgetZoneHomePage, StringComparison.InvariantCultureIgnoreCase) });
+            foreach (var zoneName in zoneNames.Where(s => s.StartsWith("home", StringComparison.InvariantCultureIgnoreCase)))
+                model.AvailableWidgetZonesHomePage.Add(new SelectListItem { Text = zoneName, Value = zoneName, Selected = zoneName.Equals(model.WidgetZoneHomePage, StringComparison.InvariantCultureIgnoreCase) });
 
             // zone name for manufacturer page
-            foreach (var zonName in zoneNames.Where(s => s.StartsWith("manufacturer", StringComparison.InvariantCultureIgnoreCase)))
-                model.AvailableWidgetZonesManufacturerPage.Add(new SelectListItem { Text = zonName, Value = zonName, Selected = zonName.Equals(model.WidgetZoneManufacturerPage, StringComparison.InvariantCultureIgnoreCase) });
+            foreach (var zoneName in zoneNames.Where(s => s.StartsWith("manufacturer", StringComparison.InvariantCultureIgnoreCase)))
+                model.AvailableWidgetZonesManufacturerPage.Add(new SelectListItem { Text = zoneName, Value = zoneName, Selected = zoneName.Equals(model.WidgetZoneManufacturerPage, StringComparison.InvariantCultureIgnoreCase) });
 
             // zone name for product page
-            foreach (var zonName in zoneNames.Where(s => s.StartsWith("product", StringComparison.InvariantCultureIgnoreCase)))
-                model.AvailableWidgetZonesProductPage.Add(new SelectListItem { Text = zonName, Value = zonName, Selected = zonName.Equals(model.WidgetZoneProductPage, StringComparison.InvariantCultureIgnoreCase) });
+            foreach (var zoneName in zoneNames.Where(s => s.StartsWith("product", StringComparison.InvariantCultureIgnoreCase)))
+                model.AvailableWidgetZonesProductPage.Add(new SelectListItem { Text = zoneName, Value = zoneName, Selected = zoneName.Equals(model.WidgetZoneProductPage, StringComparison.InvariantCultureIgnoreCase) });
 
             // zone names for information on the main collection page.
-            foreach (var zonName in zoneNames.Where(s => s.StartsWith("body_start", StringComparison.InvariantCultureIgnoreCase) || s.Equals("header_menu_after", StringComparison.InvariantCultureIgnoreCase)))
+            foreach (var zoneName in zoneNames.Where(s => s.StartsWith("body_start", StringComparison.InvariantCultureIgnoreCase) || s.Equals("header_menu_after", StringComparison.InvariantCultureIgnoreCase)))
             {
-                model.AvailableWidgetZonesInfoMessage.Add(zonName);
+                model.AvailableWidgetZonesInfoMessage.Add(zoneName);
             }
 
             await AddDiagnosticInformation();
@@ -205,7 +205,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
             if (!await _permissionService.AuthorizeAsync(CollectionPermissionProvider.AccessManageCollection))
                 return AccessDeniedView();
 
-            _fnsLogger.ClearLogFile();
+            _zendatraLogger.ClearLogFile();
             return RedirectToAction("List", "Log", new { area = AreaNames.Admin });
         }
 
@@ -214,10 +214,10 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
             if (!await _permissionService.AuthorizeAsync(CollectionPermissionProvider.AccessManageCollection))
                 return AccessDeniedView();
 
-            var bytes = await _fnsLogger.ReadAllBytesAsync();
+            var bytes = await _zendatraLogger.ReadAllBytesAsync();
             if (bytes != null)
             {
-                return File(bytes, MimeTypes.TextPlain, Path.GetFileName(_fnsLogger.GetLogFilePath()));
+                return File(bytes, MimeTypes.TextPlain, Path.GetFileName(_zendatraLogger.GetLogFilePath()));
             }
             else
             {

@@ -59,12 +59,12 @@ public class CollectionTemplateController : BaseAdminController
         if (_debug) await _logger.LogMessageAsync(message);
     }
 
-    private void LogErrorNotification(string message, bool encode = true)
+    private void ErrorNotification(string message, bool encode = true)
     {
         _notificationService.ErrorNotification(message, encode);
     }
 
-    private void LogSuccessNotification(string message, bool encode = true)
+    private void SuccessNotification(string message, bool encode = true)
     {
         _notificationService.SuccessNotification(message, encode);
     }
@@ -81,9 +81,9 @@ public class CollectionTemplateController : BaseAdminController
             return AccessDeniedView();
 
         //prepare template model
-        var modelList = await _collectionTemplateFactory.PrepareCollectionTemplateSearchModelAsync(new CollectionTemplateSearchModel());
+        var model = await _collectionTemplateFactory.PrepareCollectionTemplateSearchModelAsync(new CollectionTemplateSearchModel());
 
-        return View(GetViewName("Templates/List"), modelList);
+        return View(GetViewName("Templates/List"), model);
     }
 
     [HttpPost]
@@ -107,12 +107,12 @@ public class CollectionTemplateController : BaseAdminController
       if (!ModelState.IsValid)
         return ErrorJson(ModelState.SerializeErrors());
 
-      var key = (await _collectionTemplateService.GetCollectionTemplateByIdAsync(model.Id))
+      var template = (await _collectionTemplateService.GetCollectionTemplateByIdAsync(model.Id))
     ?? throw new ArgumentException("No key found with the specified id");
 
-      key = model.ToEntity(key);
+      template = model.ToEntity(template);
 
-      await _collectionTemplateService.UpdateCollectionTemplateAsync(key);
+      await _collectionTemplateService.UpdateCollectionTemplateAsync(template);
 
       return new NullJsonResult();
     }
@@ -126,11 +126,11 @@ public class CollectionTemplateController : BaseAdminController
       if (!ModelState.IsValid)
         return ErrorJson(ModelState.SerializeErrors());
 
-      var key = new Domain.CollectionTemplate();
+      var template = new Domain.CollectionTemplate();
 
-      key = model.ToEntity(key);
+      template = model.ToEntity(template);
 
-      await _collectionTemplateService.InsertCollectionTemplateAsync(key);
+      await _collectionTemplateService.InsertCollectionTemplateAsync(template);
       return Json(new { success = true });
     }
 
@@ -140,10 +140,10 @@ public class CollectionTemplateController : BaseAdminController
       if (!await _permissionService.AuthorizeAsync(CollectionPermissionProvider.AccessManageCollection))
             return await AccessDeniedDataTablesJson();
 
-      var key = (await _collectionTemplateService.GetCollectionTemplateByIdAsync(id))
+      var template = (await _collectionTemplateService.GetCollectionTemplateByIdAsync(id))
         ?? throw new ArgumentException("No key found with the specified id");
 
-      await _collectionTemplateService.DeleteCollectionTemplateAsync(key);
+      await _collectionTemplateService.DeleteCollectionTemplateAsync(template);
 
       return new NullJsonResult();
     }

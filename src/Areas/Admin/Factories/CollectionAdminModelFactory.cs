@@ -155,7 +155,7 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 		else if (searchModel.SearchPublishedId == 2)
 			searchPublishedValue = false;
 
-		var collectinItems = await _collectionService.SearchCollectionsAsync(searchModel.SearchCollectionName,
+		var collectionItems = await _collectionService.SearchCollectionsAsync(searchModel.SearchCollectionName,
 			manufacturerId: searchModel.SearchManufacturerId,
 			storeId: searchModel.SearchStoreId,
 			vendorId: searchModel.SearchVendorId,
@@ -164,9 +164,9 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 			showHidden: true,
 			overridePublished: searchPublishedValue);
 
-		return await new CollectionListModel().PrepareToGridAsync(searchModel, collectinItems, () =>
+		return await new CollectionListModel().PrepareToGridAsync(searchModel, collectionItems, () =>
 		{
-			return collectinItems.SelectAwait(async x =>
+			return collectionItems.SelectAwait(async x =>
 			{
 				//fill in model values from the entity
                 CollectionItemModel simpleCollectionModel = Nop.Web.Areas.Admin.Infrastructure.Mapper.Extensions.MappingExtensions.ToModel<CollectionItemModel>((Nop.Core.BaseEntity)x);
@@ -243,8 +243,8 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 			model.HideVendorsList = model.AvailableVendors.SelectionIsNotPossible();
 
 			//prepara available collection templates
-			var manufacturerTemplates = await _collectionTemplateService.GetAllCollectionTemplatesAsync();
-			foreach (var template in manufacturerTemplates)
+			var collectionTemplates = await _collectionTemplateService.GetAllCollectionTemplatesAsync();
+			foreach (var template in collectionTemplates)
 			{
 				model.AvailableCollectionTemplates.Add(new SelectListItem
 				{
@@ -330,19 +330,19 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 		if (searchModel == null)
 			throw new ArgumentNullException(nameof(searchModel));
 
-		int onlyCategoryId = 0,
+		int onlyProductId = 0,
 			onlyManufacturerId = 0;
 
 		if (searchModel.EntityGroup.Equals("PRODUCT", StringComparison.InvariantCultureIgnoreCase))
-			onlyCategoryId = searchModel.EntityId;
+			onlyProductId = searchModel.EntityId;
 		if (searchModel.EntityGroup.Equals("MANUFACTURER", StringComparison.InvariantCultureIgnoreCase))
             onlyManufacturerId = searchModel.EntityId;
 
-		if (onlyCategoryId == 0 && onlyManufacturerId == 0)
+		if (onlyProductId == 0 && onlyManufacturerId == 0)
 			return new CollectionListModel();
 
 		var collectionItems = await _collectionService.SearchCollectionsAsync("",
-			onlyCategoryId,
+			onlyProductId,
 			onlyManufacturerId,
 			pageIndex: searchModel.Page - 1,
 			pageSize: searchModel.PageSize
