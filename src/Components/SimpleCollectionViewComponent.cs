@@ -87,9 +87,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Components
             var customer = await _workContext.GetCurrentCustomerAsync();
             var customerRoleIds = await _customerService.GetCustomerRoleIdsAsync(customer);
 
-            var result = string.Join(',', customerRoleIds);
-
-            return result;
+            return string.Join(',', customerRoleIds);
         }
 
         #endregion

@@ -177,8 +177,7 @@ public class CollectionController : BasePublicController
 
         if (_debug) await LogAsync("CollectionSlug=" + SeName);
         var urlRecordService= EngineContext.Current.Resolve<IUrlRecordService>();  
-        string seName = SeName;
-        var urlRecord = await urlRecordService.GetBySlugAsync(seName);
+        var urlRecord = await urlRecordService.GetBySlugAsync(SeName);
         if (urlRecord == null)
         {
             return RedirectToAction("Index", "Home");
@@ -231,7 +230,7 @@ public class CollectionController : BasePublicController
     [HttpsRequirement]
     public async Task<IActionResult> CollectionDetails(int collectionId, CatalogProductsCommand command)
 	{
-		if (_debug) await LogAsync($"CollectionDetails={collectionId.ToString()}");
+		if (_debug) await LogAsync($"CollectionDetails={collectionId}");
 		//Collection is not enabled 
         if (!_collectionSettings.Enabled)
             return RedirectToRoute("Homepage");

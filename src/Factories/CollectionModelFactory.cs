@@ -116,10 +116,8 @@ public class CollectionModelFactory : ICollectionModelFactory
     private async Task<IList<Product>> GetProductsAsync(int collectionId) {
         var store = await _storeContext.GetCurrentStoreAsync();
 
-        var products = await _collectionService.SearchCollectionProductsAsync(collectionId, store.Id, ProductSortingEnum.Position,
+        return await _collectionService.SearchCollectionProductsAsync(collectionId, store.Id, ProductSortingEnum.Position,
             0, int.MaxValue - 1);
-
-        return products;
     }
 
     #endregion
@@ -252,7 +250,7 @@ public class CollectionModelFactory : ICollectionModelFactory
             var pictureModel = await _cacheManager.GetAsync(cachedPictureModelKey, async () =>
             {
                 //collection picture cache
-                IList<global::Nop.Core.Domain.Media.Picture> pictures = new List<global::Nop.Core.Domain.Media.Picture>();
+                IList<Picture> pictures = new List<Picture>();
                 foreach (var cp in await _collectionService.GetCollectionPicturesByCollectionItemIdAsync(collection.Id)) {
                     var picture = await _pictureService.GetPictureByIdAsync(cp.PictureId);
 
@@ -360,20 +358,18 @@ public class CollectionModelFactory : ICollectionModelFactory
             {
                 var picture = (await _collectionService.GetCollectionPicturesByCollectionItemIdAsync(collection.Id, true)).FirstOrDefault();
 
-                global::Nop.Core.Domain.Media.Picture mediaPicture = null;
+                Picture mediaPicture = null;
                 if (picture != null) {
                     mediaPicture = await _pictureService.GetPictureByIdAsync(picture.PictureId);
                 }
 
-                var pictureModel = new PictureModel
+                return new PictureModel
                 {
                     FullSizeImageUrl = (await _pictureService.GetPictureUrlAsync(mediaPicture)).Url,
                     ImageUrl = (await _pictureService.GetPictureUrlAsync(mediaPicture, defaultPictureSize)).Url,
                     Title = string.Format(await _localizationService.GetResourceAsync("Media.Product.ImageLinkTitleFormat.Details"), model.Name),
                     AlternateText = string.Format(await _localizationService.GetResourceAsync("Media.Product.ImageAlternateTextFormat.Details"), model.Name)
                 };
-
-                return pictureModel;
             });
         }
             

@@ -227,9 +227,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
         public virtual async Task<IPagedList<CollectionProduct>> GetCollectionProductsByCollectionItemIdAsync(int collectionItemId,
             int pageIndex = 0, int pageSize = int.MaxValue - 1, bool showHidden = false)
         {
-            var collectionItem = collectionItemId;
-
-            if (collectionItem == 0)
+            if (collectionItemId == 0)
                 return new PagedList<CollectionProduct>(new List<CollectionProduct>(), pageIndex, pageSize);
 
             if (pageSize == int.MaxValue)
@@ -257,9 +255,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
         /// <returns>product list</returns>
         public virtual async Task<IPagedList<Product>> SearchCollectionProductsAsync(int collectionItemId, int storeId = 0, ProductSortingEnum orderBy = ProductSortingEnum.Position, int pageIndex = 0, int pageSize = int.MaxValue - 1)
         {
-            var collectionItem = collectionItemId;
-
-            if (collectionItem == 0)
+            if (collectionItemId == 0)
                 return new PagedList<Product>(new List<Product>(), pageIndex, pageSize);
 
             if (pageSize == int.MaxValue)
@@ -278,13 +274,9 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
 
             products = products.Join(_collectionProductRepository.Table, p => p.Id, pc => pc.ProductId, (p, pc) => new { p, pc }).Where(pc => pc.pc.CollectionItemId == collectionItemId).OrderBy(pc => pc.pc.DisplayOrder).ThenBy(pc => pc.pc.Id).Select(r => r.p);
 
-            var localizedPropertyQueryCollectionItems = _localizedPropertyRepository;
-
             var lang = await _workContext.GetWorkingLanguageAsync();
 
-            var newProducts = await products.OrderBy(localizedPropertyQueryCollectionItems, lang, orderBy).ToPagedListAsync(pageIndex, pageSize);
-
-            return newProducts;
+            return await products.OrderBy(_localizedPropertyRepository, lang, orderBy).ToPagedListAsync(pageIndex, pageSize);
         }
 
 
@@ -403,14 +395,12 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
         /// <returns>Collection picture mapping collection</returns>
         public virtual async Task<IList<CollectionPicture>> GetCollectionPicturesByCollectionItemIdAsync(int collectionItemId, bool showFirst = false)
         {
-            var collectionItem_id = collectionItemId;
-
-            if (collectionItem_id == 0)
+            if (collectionItemId == 0)
                 return new List<CollectionPicture>();
 
             var query = _collectionPictureRepository.Table;
 
-            query = query.Where(pc => pc.CollectionItemId == collectionItem_id);
+            query = query.Where(pc => pc.CollectionItemId == collectionItemId);
             query = query.OrderBy(pc => pc.DisplayOrder).ThenBy(pc => pc.Id);
 
             if (showFirst)

@@ -129,11 +129,10 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             tokens.Add(new Token("Simple.GoodsEmailAFriendMessage", personalMessage, true));
             tokens.Add(new Token("Simple.CustomerEmail", customerEmail));
             await _eventPublisher.MessageTokensAddedAsync(messageTemplate, tokens);
-            var toEmail = friendsEmail;
             var toName = "";
             return await SendNotificationAsync(messageTemplate, emailAccount,
                 languageId, tokens,
-                toEmail, toName);
+                friendsEmail, toName);
         }
         #endregion
 

@@ -224,8 +224,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
             var collectionPictures = await _collectionService.GetCollectionPicturesByCollectionItemIdAsync(collectionItem.Id, false);
             foreach (var collectionPicture in collectionPictures)
             {
-                var picture = collectionPicture.PictureId;
-                await _pictureService.SetSeoFilenameAsync(picture, await _pictureService.GetPictureSeNameAsync(collectionItem.Name));
+                await _pictureService.SetSeoFilenameAsync(collectionPicture.PictureId, await _pictureService.GetPictureSeNameAsync(collectionItem.Name));
             }
         }
         private async Task CheckLicenceAsync()
@@ -240,7 +239,6 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
         }
         private async Task<IList<CollectionItem>> GetCollectionItems(CollectionSearchModel searchModel)
         {
-            IList<CollectionItem> collectionItems;
             var vendor = await _workContext.GetCurrentVendorAsync();
             if (vendor != null)
             {
@@ -256,14 +254,13 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
                     overridePublished = false;
                     break;
             }
-            collectionItems = await _collectionService.SearchCollectionsAsync(searchModel.SearchCollectionName,
+            return await _collectionService.SearchCollectionsAsync(searchModel.SearchCollectionName,
                                                                             storeId: searchModel.SearchStoreId,
                                                                             manufacturerId: searchModel.SearchManufacturerId,
                                                                             vendorId: searchModel.SearchVendorId,
                                                                             pageSize: int.MaxValue - 1,
                                                                             showHidden: true,
                                                                             overridePublished: overridePublished);
-            return collectionItems;
         }
         private static string GetExportFileName(string extension)
         {

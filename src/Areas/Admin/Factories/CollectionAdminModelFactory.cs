@@ -6,6 +6,7 @@ using MelveVo.Plugin.Misc.SimpleCollection.Domain;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
 using Nop.Web.Areas.Admin.Factories;
+using Nop.Web.Areas.Admin.Infrastructure.Mapper.Extensions;
 using Nop.Web.Framework.Factories;
 using MelveVo.Plugin.Misc.SimpleCollection.Models.Admin;
 using Nop.Core.Domain.Catalog;
@@ -169,17 +170,17 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 			return collectionItems.SelectAwait(async x =>
 			{
 				//fill in model values from the entity
-                CollectionItemModel simpleCollectionModel = Nop.Web.Areas.Admin.Infrastructure.Mapper.Extensions.MappingExtensions.ToModel<CollectionItemModel>((Nop.Core.BaseEntity)x);
+                CollectionItemModel simpleCollectionModel = x.ToModel<CollectionItemModel>();
 
-                Manufacturer Manufacturer = await this._manufacturerService.GetManufacturerByIdAsync(x.ManufacturerId);
-                if (Manufacturer != null)
-                    simpleCollectionModel.ManufacturerName = Manufacturer.Name;
+                Manufacturer manufacturer = await _manufacturerService.GetManufacturerByIdAsync(x.ManufacturerId);
+                if (manufacturer != null)
+                    simpleCollectionModel.ManufacturerName = manufacturer.Name;
                 simpleCollectionModel.FullDescription = "";
-                CollectionPicture collectionPicture = ((IEnumerable<CollectionPicture>)await this._collectionService.GetCollectionPicturesByCollectionItemIdAsync(x.Id, true)).FirstOrDefault();
-                Picture picture = (Picture)null;
+                CollectionPicture collectionPicture = (await _collectionService.GetCollectionPicturesByCollectionItemIdAsync(x.Id, true)).FirstOrDefault();
+                Picture picture = null;
                 if (collectionPicture != null)
-                    picture = await this._pictureService.GetPictureByIdAsync(collectionPicture.PictureId);
-                var pictureUrl = await this._pictureService.GetPictureUrlAsync(picture, 75);
+                    picture = await _pictureService.GetPictureByIdAsync(collectionPicture.PictureId);
+                var pictureUrl = await _pictureService.GetPictureUrlAsync(picture, 75);
                 simpleCollectionModel.PictureThumbnailUrl = pictureUrl.Url;
                 return simpleCollectionModel;
             });
@@ -199,7 +200,7 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 		if (model == null)
 			model = collectionItem == null ?
 				new CollectionItemModel() :
-                Nop.Web.Areas.Admin.Infrastructure.Mapper.Extensions.MappingExtensions.ToModel<CollectionItemModel>((Nop.Core.BaseEntity)collectionItem);
+                collectionItem.ToModel<CollectionItemModel>();
 
         //standard properties - excludeProperties = false when entering
         if (!excludeProperties)
@@ -291,11 +292,11 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 		{
 			return collectionPictures.SelectAwait(async x =>
 			{
-				var picture = await this._pictureService.GetPictureByIdAsync(x.PictureId);
+				var picture = await _pictureService.GetPictureByIdAsync(x.PictureId);
 				if (picture == null)
 				{
 					//delete a collection picture without a picture
-					await this._collectionService.DeleteCollectionPictureAsync(x);
+					await _collectionService.DeleteCollectionPictureAsync(x);
 					return null;
 				}
 
@@ -353,17 +354,17 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 			return collectionItems.SelectAwait(async x =>
 			{
 				//fill in model values from the entity
-                CollectionItemModel simpleCollectionModel = Nop.Web.Areas.Admin.Infrastructure.Mapper.Extensions.MappingExtensions.ToModel<CollectionItemModel>((Nop.Core.BaseEntity)x);
+                CollectionItemModel simpleCollectionModel = x.ToModel<CollectionItemModel>();
 
-                Manufacturer Manufacturer = await this._manufacturerService.GetManufacturerByIdAsync(x.ManufacturerId);
-                if (Manufacturer != null)
-                    simpleCollectionModel.ManufacturerName = Manufacturer.Name;
+                Manufacturer manufacturer = await _manufacturerService.GetManufacturerByIdAsync(x.ManufacturerId);
+                if (manufacturer != null)
+                    simpleCollectionModel.ManufacturerName = manufacturer.Name;
                 simpleCollectionModel.FullDescription = "";
-                CollectionPicture collectionPicture = ((IEnumerable<CollectionPicture>)await this._collectionService.GetCollectionPicturesByCollectionItemIdAsync(x.Id, true)).FirstOrDefault();
-                Picture picture = (Picture)null;
+                CollectionPicture collectionPicture = (await _collectionService.GetCollectionPicturesByCollectionItemIdAsync(x.Id, true)).FirstOrDefault();
+                Picture picture = null;
                 if (collectionPicture != null)
-                    picture = await this._pictureService.GetPictureByIdAsync(collectionPicture.PictureId);
-                var pictureUrl = await this._pictureService.GetPictureUrlAsync(picture, 75);
+                    picture = await _pictureService.GetPictureByIdAsync(collectionPicture.PictureId);
+                var pictureUrl = await _pictureService.GetPictureUrlAsync(picture, 75);
                 simpleCollectionModel.PictureThumbnailUrl = pictureUrl.Url;
                 return simpleCollectionModel;
             });
