@@ -258,7 +258,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
                 PageSizeOptions = "8, 4, 12, 16, 32, 64",
                 SerialNumber = "",
                 showDebugInfo = false,
-                Version = 104,
+                Version = PluginLog.ReleaseVersion,
             });
 
             //widget
@@ -327,7 +327,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
             var settingService = EngineContext.Current.Resolve<ISettingService>();
             var collectionSettings = EngineContext.Current.Resolve<CollectionSettings>();
 
-            if (collectionSettings.Version < 104)
+            if (collectionSettings.Version < PluginLog.ReleaseVersion)
             {
                 if (collectionSettings.Version < 104)
                 {
@@ -337,7 +337,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection
                     collectionSettings.AllowCustomersToSelectPageSize = true;
                     collectionSettings.PageSizeOptions = "2, 6, 9, 18, 36, 72";
                 }
-                collectionSettings.Version = 104;
+                collectionSettings.Version = PluginLog.ReleaseVersion;
                 await settingService.SaveSettingAsync(collectionSettings);
 
 

@@ -231,7 +231,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
                 return new PagedList<CollectionProduct>(new List<CollectionProduct>(), pageIndex, pageSize);
 
             if (pageSize == int.MaxValue)
-                pageSize = 2147483646;
+                pageSize = int.MaxValue - 1;
 
             return await _collectionProductRepository.GetAllPagedAsync(query =>
             {
@@ -259,7 +259,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
                 return new PagedList<Product>(new List<Product>(), pageIndex, pageSize);
 
             if (pageSize == int.MaxValue)
-                pageSize = 2147483646;
+                pageSize = int.MaxValue - 1;
 
             if ((long)pageIndex * pageSize > int.MaxValue)
                 return new PagedList<Product>(new List<Product>(), pageIndex, pageSize);

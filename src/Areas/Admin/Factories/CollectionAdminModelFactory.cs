@@ -151,9 +151,9 @@ public class CollectionAdminModelFactory : ICollectionAdminModelFactory
 			throw new ArgumentNullException(nameof(searchModel));
 
 		bool? searchPublishedValue = null;
-		if (searchModel.SearchPublishedId == 1)
+		if (searchModel.SearchPublishedId == (int)CollectionNavigationEnum.Active)
 			searchPublishedValue = true;
-		else if (searchModel.SearchPublishedId == 2)
+		else if (searchModel.SearchPublishedId == (int)CollectionNavigationEnum.NonActive)
 			searchPublishedValue = false;
 
 		var collectionItems = await _collectionService.SearchCollectionsAsync(searchModel.SearchCollectionName,
