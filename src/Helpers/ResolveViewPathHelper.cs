@@ -26,7 +26,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Helpers
 
             return await cacheManager.GetAsync(key, () =>
             {
-                var fileProvider = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>();
+                var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
 
                 var viewPath = "~/Themes/" + currentThemeName + "/Views/SimpleCollection/" + file;
 

@@ -15,7 +15,7 @@ using Nop.Core.Infrastructure;
 
 namespace MelveVo.Plugin.Misc.SimpleCollection.Infrastructure
 {
-    public class NopStartup : Nop.Core.Infrastructure.INopStartup
+    public class NopStartup : INopStartup
     {
         /// <summary>
         /// Add and configure any of the middleware

@@ -14,6 +14,7 @@ using Nop.Services.Security;
 using Nop.Services.Seo;
 using Nop.Services.Stores;
 using MelveVo.Plugin.Misc.SimpleCollection.Domain;
+using MelveVo.Plugin.Misc.SimpleCollection.Extensions;
 using MelveVo.Plugin.Misc.SimpleCollection.Logger;
 using Nop.Services.Localization;
 
@@ -185,7 +186,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Services
             if (!showHidden)
                 query = await _aclService.ApplyAcl(query, await _workContext.GetCurrentCustomerAsync());
 
-            return await MelveVo.Plugin.Misc.SimpleCollection.Extensions.ProductExtensions.OrderBy(query, orderBy).ToPagedListAsync(pageIndex, pageSize);
+            return await query.OrderBy(orderBy).ToPagedListAsync(pageIndex, pageSize);
         }
 
 

@@ -62,7 +62,7 @@ namespace MelveVo.Plugin.Misc.SimpleCollection.Controllers.Admin
         {
             IList<string> result = new List<string>();
 
-            string zonesFilePath = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>().MapPath(PluginLog.Folder + "Views/PublicInfo.cshtml");
+            string zonesFilePath = EngineContext.Current.Resolve<INopFileProvider>().MapPath(PluginLog.Folder + "Views/PublicInfo.cshtml");
             try
             {
                 using (XmlTextReader reader = new XmlTextReader(zonesFilePath))
